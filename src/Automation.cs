@@ -8,8 +8,6 @@ using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
-using FoxTerm.SshNet;
-using FoxTerm.SshNet.Common;
 
 namespace FoxTerm
 {

@@ -857,7 +857,7 @@ namespace FoxTerm
             return flushed ? "" : "No new events are accepted. An existing diagnostic write is still finishing.";
         }
 
-        internal static void Record(DiagnosticEvent kind, Guid connection, int count, long duration, SerialPortSettings settings, Exception error)
+        internal static void Record(DiagnosticEvent kind, Guid connection, int count = 0, long duration = 0, SerialPortSettings settings = null, Exception error = null)
         {
             DiagnosticLog diagnostics = current;
             if (diagnostics != null) diagnostics.Record(kind, connection, count, duration, settings, error);

@@ -61,7 +61,7 @@ namespace FoxTerm
 			stackTraceLogging.SelectedIndex = (int)level;
 
 			DiagnosticLog log = Diagnostics.Current;
-			diagnosticStatus.Text = log == null ? "Diagnostics are not initialized." : "Current collection: " + (log.Level == DiagnosticLevel.Disabled ? "Disabled" : "Enabled") + "; storage: " + log.Status + "; dropped events: " + log.Dropped + ".";
+			diagnosticStatus.Text = log == null ? "Diagnostics are not initialized." : "Current collection: " + (log.Level == DiagnosticLevel.Off ? "Disabled" : "Enabled") + "; storage: " + log.Status + "; dropped events: " + log.Dropped + ".";
 			logFolder.LinkClicked += delegate {
 				// UseShellExecute is needed for Process.Start to open a folder path.
 				OpenLogFolder(path => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(path) { UseShellExecute = true }));

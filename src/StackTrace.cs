@@ -15,6 +15,9 @@ namespace FoxTerm {
             }
         }
 
+        public StackTrace(Exception error, bool enabled) : this(enabled, error) {
+        }
+
         /// <summary>
         /// The string argument is dropped; only the trace event is recorded.
         /// </summary>

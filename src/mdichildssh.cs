@@ -100,7 +100,7 @@ namespace FoxTerm
         private T OnUi<T>(Func<T> action)
         {
             if (IsDisposed || !IsHandleCreated) { return default(T); }
-            return InvokeRequired ? Invoke(action) : action();
+            return InvokeRequired ? (T)Invoke(action) : action();
         }
         protected override bool OpenSessionImpl(ConnectionData cd)
         {

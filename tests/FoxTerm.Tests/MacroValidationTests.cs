@@ -1,0 +1,5 @@
+namespace FoxTerm.Tests;
+
+public class MacroValidationTests
+{
+}
