@@ -1,5 +1,0 @@
-namespace FoxTerm.Tests;
-
-public class MacroValidationTests
-{
-}
