@@ -1,5 +1,50 @@
+using Xunit;
+
 namespace FoxTerm.Tests;
 
 public class MacroValidationTests
 {
+    const string OldSyntax = "// log in\nSendLine(\"root\");  // user\n\nWaitChar($, 50)\nSendLine(echo $HOME)\nSendHex(0D 0A)\n";
+
+    static (string Report, int Code) Report(string macro)
+    {
+        string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        try
+        {
+            File.WriteAllText(Path.Combine(folder, "m.ftm"), macro);
+            MacroValidation.Report(Path.Combine(folder, "m.ftm"), Path.Combine(folder, "report.txt"));
+            return (File.ReadAllText(Path.Combine(folder, "report.txt")), Environment.ExitCode);
+        }
+        finally { Directory.Delete(folder, true); Environment.ExitCode = 0; }
+    }
+
+    [Theory]
+    [InlineData("Set(count, 0)\nrepeat(2)\n{\n  SendLine('x') // c\n  if($count, ==, 0)\n  {\n    break\n  }\n}\n")]
+    [InlineData(OldSyntax)]
+    public void ValidMacroReportsValid(string macro)
+    {
+        Assert.Equal(("Valid macro. No commands executed.", 0), Report(macro));
+    }
+
+    [Theory]
+    [InlineData("SendLine(a)\n\nSleep(soon)\n", "Line 3 - Numeric value is outside the allowed range.")]
+    [InlineData("SendLine(a)\nSendLine(\"a // b)\n", "Line 2 - Unterminated argument.")]
+    [InlineData("SendLine(a)\nFetch(a)\n", "Line 2 - Unknown command.")]
+    public void FaultyMacroReportsLine(string macro, string report)
+    {
+        Assert.Equal((report, 1), Report(macro));
+    }
+
+    [Fact]
+    public void OldSyntaxRunsOnTheRuntime()
+    {
+        var program = MacroParser.Parse(new StringReader(OldSyntax));
+        var sent = new List<string>();
+        var runtime = new MacroRuntime2(program, null, new MacroClock(), new ManualResetEvent(false), () => { }, () => true,
+            (name, args) => sent.Add(name + ":" + string.Join("|", args)), (_, _, _) => null, (_, _) => { });
+        runtime.Input.Add("login ok\r\n$ ");
+        runtime.Run();
+        Assert.Equal(new[] { "SendLine:root", "SendLine:echo $HOME", "SendHex:0D 0A" }, sent);
+    }
 }
