@@ -1,0 +1,73 @@
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace FoxTerm.Tests;
+
+/// <summary>Triggers, macros, logging and the broadcast dialogs on Telnet sessions to a local peer.</summary>
+public class SessionToolsTests
+{
+    [Theory]
+    [InlineData("SendLine('hello')\nWaitFor('ready', 10000)\nSend('done')\nWaitFor('never', 60000)\n")]
+    [InlineData("SendLine(hello)\nWaitChar(ready)\nSendLine(done)\nWaitChar(never)\n")]
+    public void MacroSendsWaitsForTheReplyPausesAndStops(string macro)
+    {
+        using var session = new TelnetSession();
+        var engine = session.Child.Macro;
+        engine.Play(TelnetSession.MacroFile(macro), false);
+        session.Expect("hello");
+        engine.Pause();
+        Assert.DoesNotContain("done", session.Quiet(300));
+        session.Send("rea");
+        session.Send("dy");
+        Assert.DoesNotContain("done", session.Quiet(300));
+        engine.Resume();
+        session.Expect("done");
+        Assert.True(engine.IsRunning);
+        engine.Stop(true);
+        Assert.False(engine.IsRunning);
+    }
+
+    [Fact]
+    public void TriggerRunsItsMacroOnReceivedTextOnlyWhenTrusted()
+    {
+        using var session = new TelnetSession();
+        var trigger = new Trigger();
+        trigger.init(session.Child, "login:", TelnetSession.MacroFile("SendLine(root)\n"), "");
+        session.Child.Trigger(trigger);
+        session.Data.AutomaticActionsTrusted = false;
+        session.Send("login: ");
+        Assert.DoesNotContain("root", session.Quiet(500));
+        session.Data.AutomaticActionsTrusted = true;
+        session.Send("\r\nlog");
+        session.Send("in: ");
+        session.Expect("root");
+    }
+
+    [Fact]
+    public void LoggingWritesReceivedLinesWithTimestamps()
+    {
+        string log = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".log");
+        using var session = new TelnetSession(log: log);
+        Assert.True(session.Child.startLogging());
+        session.Send("first\r\nsecond\r\n");
+        session.Quiet(500);
+        session.Child.stopLogging();
+        string[] lines = File.ReadAllLines(log);
+        File.Delete(log);
+        Assert.Matches(new Regex(@"^\[\d+/\d+ \d\d:\d\d:\d\d\.\d\]first$"), lines[lines.Length - 2]);
+        Assert.Matches(new Regex(@"^\[\d+/\d+ \d\d:\d\d:\d\d\.\d\]second$"), lines[lines.Length - 1]);
+    }
+
+    [Fact]
+    public void BroadcastReconnectReachesOnlyTheCheckedSessions()
+    {
+        using var up = new TelnetSession("up");
+        using var down = new TelnetSession("down");
+        down.Hangup();
+        using var dialog = new BroadcastReconnectDlg("test", new System.Windows.Forms.Form[] { up.Child, down.Child }, 0, 0);
+        dialog.Show();
+        dialog.AcceptButton.PerformClick();
+        Assert.True(down.Listener.Pending());
+        Assert.False(up.Listener.Pending());
+    }
+}
