@@ -31,9 +31,12 @@ public class SessionToolsTests
     public void TriggerRunsItsMacroOnReceivedTextOnlyWhenTrusted()
     {
         using var session = new TelnetSession();
-        var trigger = new Trigger();
-        trigger.init(session.Child, "login:", TelnetSession.MacroFile("SendLine(root)\n"), "");
-        session.Child.Trigger(trigger);
+        using var dialog = new TriggerDlg(session.Child, new Trigger());
+        dialog.Controls["textBoxTrigger"].Text = "login:";
+        dialog.Controls["textBoxFTM"].Text = TelnetSession.MacroFile("SendLine(root)\n");
+        dialog.Show();
+        ((System.Windows.Forms.Button)dialog.Controls["button1"]).PerformClick();
+        session.Child.Trigger(dialog.trigger());
         session.Data.AutomaticActionsTrusted = false;
         session.Send("login: ");
         Assert.DoesNotContain("root", session.Quiet(500));
