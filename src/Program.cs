@@ -1,0 +1,29 @@
+using System;
+using System.Windows.Forms;
+
+namespace FoxTerm
+{
+	internal static class Program
+	{
+		/// <summary>
+		/// Starts diagnostics with the saved trace setting, runs the main window (opening the session
+		/// file given as the argument) and shuts diagnostics down at the end.
+		/// </summary>
+		[STAThread]
+		private static int Main(string[] args)
+		{
+			Diagnostics.Initialize(new SaveData((Form1)null).getValue(SaveData.Key.PD_TRACE_LOGGING));
+			try
+			{
+				Application.EnableVisualStyles();
+				Application.SetCompatibleTextRenderingDefault(false);
+				Application.Run(new Form1(args.Length > 0 ? args[0] : null));
+			}
+			finally
+			{
+				Diagnostics.Shutdown();
+			}
+			return Environment.ExitCode;
+		}
+	}
+}
