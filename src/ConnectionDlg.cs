@@ -14,13 +14,13 @@ namespace FoxTerm
 	public class ConnectionDlg : Form
 	{
 		private COMData m_comData = new COMData();
-		private readonly ComboBox port = new ComboBox { Left = 110, Top = 12, Width = 200 };
-		private readonly ComboBox baud = new ComboBox { Left = 110, Top = 40, Width = 200 };
-		private readonly ComboBox parity = SessionFormatFields.List(110, 68, "none", "odd", "even", "mark", "space");
-		private readonly ComboBox dataBits = SessionFormatFields.List(110, 96, "5", "6", "7", "8");
-		private readonly ComboBox stopBits = SessionFormatFields.List(110, 124, "1", "1.5", "2");
-		private readonly ComboBox handshake = SessionFormatFields.List(110, 152, "none", "XOnXOff", "RequestToSend", "RequestToSendXOnXOff");
-		private readonly TextBox aliasBox = new TextBox { Left = 110, Top = 180, Width = 200 };
+		private readonly ComboBox port = new ComboBox { Left = 125, Top = 12, Width = 200 };
+		private readonly ComboBox baud = new ComboBox { Left = 125, Top = 40, Width = 200 };
+		private readonly ComboBox parity = SessionFormatFields.List(125, 68, "none", "odd", "even", "mark", "space");
+		private readonly ComboBox dataBits = SessionFormatFields.List(125, 96, "5", "6", "7", "8");
+		private readonly ComboBox stopBits = SessionFormatFields.List(125, 124, "1", "1.5", "2");
+		private readonly ComboBox handshake = SessionFormatFields.List(125, 152, "none", "XOnXOff", "RequestToSend", "RequestToSendXOnXOff");
+		private readonly TextBox aliasBox = new TextBox { Left = 125, Top = 180, Width = 200 };
 		private readonly SessionFormatFields format;
 
 		public ConnectionDlg(int x, int y)
@@ -31,7 +31,7 @@ namespace FoxTerm
 			ShowInTaskbar = false;
 			StartPosition = FormStartPosition.Manual;
 			Location = new Point(x + 60, y + 60);
-			ClientSize = new Size(330, 370);
+			ClientSize = new Size(345, 370);
 			port.Items.AddRange(SerialPort.GetPortNames());
 			baud.Items.AddRange(new object[] { "1200", "2400", "4800", "9600", "19200", "38400", "57600", "115200", "230400" });
 			string[] labels = { "Port:", "Baud:", "Parity:", "Data bits:", "Stop bits:", "Handshake:", "Alias:" };
@@ -94,10 +94,10 @@ namespace FoxTerm
 		internal SessionFormatFields(Form form, int top, string[] newlines)
 		{
 			this.newlines = newlines;
-			newline = List(110, top, newlines);
-			output = List(110, top + 28, OutputLabels);
-			encoding = List(110, top + 56, Encodings);
-			echo = new CheckBox { Text = "Echo typed characters", Left = 110, Top = top + 84, AutoSize = true };
+			newline = List(125, top, newlines);
+			output = List(125, top + 28, OutputLabels);
+			encoding = List(125, top + 56, Encodings);
+			echo = new CheckBox { Text = "Echo typed characters", Left = 125, Top = top + 84, AutoSize = true };
 			string[] labels = { "Newline:", "Output:", "Encoding:" };
 			for (int i = 0; i < labels.Length; i++)
 			{

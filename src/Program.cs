@@ -7,11 +7,17 @@ namespace FoxTerm
 	{
 		/// <summary>
 		/// Starts diagnostics with the saved trace setting, runs the main window (opening the session
-		/// file given as the argument) and shuts diagnostics down at the end.
+		/// file given as the argument) and shuts diagnostics down at the end. Given a macro file and a
+		/// report file, it only checks the macro and exits with 0 (valid) or 1.
 		/// </summary>
 		[STAThread]
 		private static int Main(string[] args)
 		{
+			if (args.Length == 2)
+			{
+				MacroValidation.Report(args[0], args[1]);
+				return Environment.ExitCode;
+			}
 			Diagnostics.Initialize(new SaveData((Form1)null).getValue(SaveData.Key.PD_TRACE_LOGGING));
 			try
 			{

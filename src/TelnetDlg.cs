@@ -12,11 +12,11 @@ namespace FoxTerm
 	public class TelnetDlg : Form
 	{
 		private TelnetData m_telnetData = new TelnetData();
-		private readonly TextBox address = new TextBox { Left = 110, Top = 12, Width = 200 };
-		private readonly TextBox port = new TextBox { Left = 110, Top = 40, Width = 200 };
-		private readonly TextBox keepAlive = new TextBox { Left = 110, Top = 68, Width = 200 };
-		private readonly TextBox keepAliveCommand = new TextBox { Left = 110, Top = 96, Width = 200 };
-		private readonly TextBox aliasBox = new TextBox { Left = 110, Top = 124, Width = 200 };
+		private readonly TextBox address = new TextBox { Left = 125, Top = 12, Width = 200 };
+		private readonly TextBox port = new TextBox { Left = 125, Top = 40, Width = 200 };
+		private readonly TextBox keepAlive = new TextBox { Left = 125, Top = 68, Width = 200 };
+		private readonly TextBox keepAliveCommand = new TextBox { Left = 125, Top = 96, Width = 200 };
+		private readonly TextBox aliasBox = new TextBox { Left = 125, Top = 124, Width = 200 };
 		private readonly SessionFormatFields format;
 
 		public TelnetDlg(int x, int y)
@@ -27,7 +27,7 @@ namespace FoxTerm
 			ShowInTaskbar = false;
 			StartPosition = FormStartPosition.Manual;
 			Location = new Point(x + 60, y + 60);
-			ClientSize = new Size(330, 330);
+			ClientSize = new Size(345, 330);
 			string[] labels = { "Address:", "Port:", "Keep alive (min):", "Keep alive text:", "Alias:" };
 			for (int i = 0; i < labels.Length; i++)
 			{

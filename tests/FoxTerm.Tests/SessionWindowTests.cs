@@ -1,0 +1,173 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Windows.Forms;
+using System.Xml;
+using Xunit;
+
+namespace FoxTerm.Tests;
+
+/// <summary>
+/// Session files opened and saved through Form1, with their sessions' windows showing what the peer
+/// sends (the WebView2 stand-in's text box is the screen).
+/// </summary>
+public sealed class SessionWindowTests : IDisposable
+{
+    readonly string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "foxterm-window-" + Guid.NewGuid().ToString("N"))).FullName;
+    readonly List<Form1> forms = new();
+
+    Form1 NewForm()
+    {
+        var form = new Form1(null, new SaveData(Path.Combine(folder, "foxterm.dat"), Path.Combine(folder, "none.dat")), Path.Combine(folder, "layouts"));
+        forms.Add(form);
+        form.Show();
+        return form;
+    }
+
+    public void Dispose()
+    {
+        foreach (var form in forms) { form.Close(); form.Dispose(); }
+        Directory.Delete(folder, true);
+    }
+
+    static void Until(Func<bool> condition)
+    {
+        for (int i = 0; i < 1000 && !condition(); i++) { Application.DoEvents(); Thread.Sleep(10); }
+        Assert.True(condition());
+    }
+
+    static TextBox Screen(MDIChild child) => (TextBox)child.Controls.OfType<TerminalView>().Single().Browser.Controls[0];
+
+    static void Type(MDIChild child, string keys)
+    {
+        child.Activate();
+        Screen(child).Focus();
+        SendKeys.SendWait(keys);
+    }
+
+    string SessionFile(string sessions)
+    {
+        string file = Path.Combine(folder, Guid.NewGuid().ToString("N") + ".fts");
+        File.WriteAllText(file, "<FoxTermSession>" + sessions + "</FoxTermSession>");
+        return file;
+    }
+
+    static string ReadUntil(Stream stream, string expected)
+    {
+        var received = new StringBuilder();
+        var buffer = new byte[256];
+        var reader = Task.Run(() =>
+        {
+            while (!received.ToString().Contains(expected))
+            {
+                int count = stream.Read(buffer, 0, buffer.Length);
+                if (count == 0) break;
+                received.Append(Encoding.Latin1.GetString(buffer, 0, count));
+            }
+        });
+        Until(() => reader.IsCompleted);
+        return received.ToString();
+    }
+
+    [Fact]
+    public void TelnetSessionFileConnectsShowsThePeersTextAndSendsTypedLines()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        try
+        {
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            var form = NewForm();
+            Assert.True(form.OpenSessionFile(SessionFile($"<TelnetConnection alias=\"peer\"><Connection><IPAddress>127.0.0.1</IPAddress><Port>{port}</Port></Connection></TelnetConnection>")));
+            var accepted = listener.AcceptTcpClientAsync();
+            Until(() => accepted.IsCompleted);
+            using var client = accepted.Result;
+            var stream = client.GetStream();
+            byte[] hello = Encoding.ASCII.GetBytes("hello from the peer\n");
+            stream.Write(hello, 0, hello.Length);
+
+            MDIChild child = Assert.Single(form.Sessions());
+            Until(() => Screen(child).Text.Contains("hello from the peer"));
+            Assert.Equal("peer: Connected", child.Text);
+            // Enter is sent as the session's newline, CR NUL for Telnet.
+            Type(child, "ls{ENTER}");
+            Assert.Contains("ls\r\0", ReadUntil(stream, "ls\r\0"));
+        }
+        finally
+        {
+            listener.Stop();
+        }
+    }
+
+    [Fact]
+    public void SerialSessionOnAPtyPairExchangesText()
+    {
+        string device = Path.Combine(folder, "ttyA"), peerPath = Path.Combine(folder, "ttyB");
+        using var socat = Process.Start(new ProcessStartInfo("socat", $"pty,raw,echo=0,link={device} pty,raw,echo=0,link={peerPath}") { UseShellExecute = false });
+        try
+        {
+            Until(() => File.Exists(device) && File.Exists(peerPath));
+            var form = NewForm();
+            Assert.True(form.OpenSessionFile(SessionFile($"<COMPort alias=\"bench\"><Connection><Port>{device}</Port><Baud>115200</Baud></Connection></COMPort>")));
+            MDIChild child = Assert.Single(form.Sessions());
+            Assert.Equal("bench: Connected", child.Text);
+
+            using var peer = new FileStream(peerPath, FileMode.Open, FileAccess.ReadWrite);
+            byte[] ping = Encoding.ASCII.GetBytes("ping\n");
+            peer.Write(ping, 0, ping.Length);
+            peer.Flush();
+            Until(() => Screen(child).Text.Contains("ping"));
+            // Serial sessions send LF for Enter unless set otherwise.
+            Type(child, "pong{ENTER}");
+            Assert.Equal("pong\n", ReadUntil(peer, "pong\n"));
+        }
+        finally
+        {
+            socat.Kill();
+            socat.WaitForExit(2000);
+        }
+    }
+
+    [Fact]
+    public void SavedSessionFileOpensAgainWithEverySessionsSettings()
+    {
+        var com = new COMData();
+        com.SetConn(COMData.ELEM_NAME_PORT, Path.Combine(folder, "no-such-port"));
+        com.SetConn(COMData.ELEM_NAME_BAUD, "19200");
+        com.SetConn(COMData.ELEM_NAME_PARITY, "even");
+        com.SetFormat(ConnectionData.ATTR_NAME_NEWLINE, "CRLF");
+        com.SetFormat(ConnectionData.ATTR_NAME_ENCODING, "UTF-8");
+        com.SetLog(ConnectionData.ATTR_NAME_LOG_FILENAME, Path.Combine(folder, "bench.log"));
+        com.SetTrigger(ConnectionData.ATT_NAME_TRIGGER_SEQ, "login:");
+        com.SetAlias(ConnectionData.ATTR_NAME_ALIAS, "bench");
+        var telnet = new TelnetData();
+        telnet.SetConn(TelnetData.ELEM_NAME_IP_ADDRESS, "127.0.0.1");
+        telnet.SetConn(TelnetData.ELEM_NAME_PORT, "1");
+        telnet.SetConn(TelnetData.ATTR_NAME_KEEP_ALIVE, "5");
+        telnet.SetConn(TelnetData.ATTR_NAME_KEEP_ALIVE_CMD, "[NOP]");
+        telnet.SetFormat(ConnectionData.ATTR_NAME_OUTPUT_FORMAT, "terminalFormat");
+        telnet.SetAlias(ConnectionData.ATTR_NAME_ALIAS, "");
+        var ssh = new SshData();
+        ssh.SetConn(SshData.ELEM_NAME_HOST, "127.0.0.1");
+        ssh.SetConn(SshData.ELEM_NAME_PORT, "1");
+        ssh.SetConn(SshData.ELEM_NAME_USER, "tester");
+        ssh.SetConn(SshData.ELEM_NAME_AUTHENTICATION, "PrivateKey");
+        ssh.SetConn(SshData.ELEM_NAME_KEY_FILE, Path.Combine(folder, "id_rsa"));
+        ssh.SetAlias(ConnectionData.ATTR_NAME_ALIAS, "shell");
+
+        var first = NewForm();
+        foreach (ConnectionData data in new ConnectionData[] { com, telnet, ssh }) first.OpenConnection(data);
+        string file = Path.Combine(folder, "saved.fts");
+        first.SaveSessionFile(file);
+        var second = NewForm();
+        Assert.True(second.OpenSessionFile(file));
+
+        var document = new XmlDocument();
+        string[] Saved(Form1 form) => form.Sessions().Select(child => child.connectionData().xmlElement(document).OuterXml).ToArray();
+        Assert.Equal(Saved(first), Saved(second));
+        Assert.Equal(new[] { "bench", "127.0.0.1:1", "shell" }, second.Sessions().Select(child => child.alias()));
+        Assert.Equal(new[] { typeof(COMData), typeof(TelnetData), typeof(SshData) }, second.Sessions().Select(child => child.connectionData().GetType()));
+        Assert.False(second.SessionChanged);
+    }
+}
