@@ -75,6 +75,13 @@ namespace FoxTerm
 			file.DropDownItems.Add(new ToolStripSeparator());
 			file.DropDownItems.Add(Item("E&xit", Close, Keys.None));
 
+			ToolStripMenuItem tools = new ToolStripMenuItem("&Tools");
+			tools.DropDownItems.Add(Item("&Options...", ShowOptions, Keys.None));
+			tools.DropDownItems.Add(new ToolStripSeparator());
+			tools.DropDownItems.Add(Item("Broadcast &Logging...", () => Broadcast(new BroadcastLoggingDlg(Path.GetFileName(m_sessionFile), MdiChildren, Location.X, Location.Y)), Keys.None));
+			tools.DropDownItems.Add(Item("Broadcast &Reconnect...", () => Broadcast(new BroadcastReconnectDlg(Path.GetFileName(m_sessionFile), MdiChildren, Location.X, Location.Y)), Keys.None));
+			tools.DropDownItems.Add(Item("Broadcast &Trigger...", () => Broadcast(new BroadcastTrigger(Path.GetFileName(m_sessionFile), MdiChildren, Location.X, Location.Y)), Keys.None));
+
 			ToolStripMenuItem window = new ToolStripMenuItem("&Window");
 			window.DropDownItems.Add(Item("Tile &Horizontally", () => Arrange(MdiLayout.TileHorizontal), Keys.None));
 			window.DropDownItems.Add(Item("Tile &Vertically", () => Arrange(MdiLayout.TileVertical), Keys.None));
@@ -90,7 +97,7 @@ namespace FoxTerm
 			help.DropDownItems.Add(Item("FoxTerm &Help", () => { using (HelpGuideDialog dialog = new HelpGuideDialog()) dialog.ShowDialog(this); }, Keys.F1));
 			help.DropDownItems.Add(Item("&Export Diagnostics...", ExportDiagnostics, Keys.None));
 
-			menu.Items.AddRange(new ToolStripItem[] { file, window, help });
+			menu.Items.AddRange(new ToolStripItem[] { file, tools, window, help });
 			return menu;
 		}
 
@@ -359,6 +366,46 @@ namespace FoxTerm
 			}
 			SessionInvalidated("an SSH session was added");
 			OpenConnection(data);
+		}
+
+		// ---- Tools ----
+
+		private void Broadcast(BroadcastDlg dialog)
+		{
+			using (dialog)
+			{
+				dialog.ShowDialog(this);
+			}
+		}
+
+		/// <summary>
+		/// Transparency previews while the dialog is open and is kept on OK; the diagnostic level
+		/// applies at once; the minimum buffer size goes to every session.
+		/// </summary>
+		private void ShowOptions()
+		{
+			MDIChild active = ActiveMdiChild as MDIChild;
+			int buffer;
+			if (active == null || !int.TryParse(active.connectionData().getElement(ConnectionData.ATT_NAME_WIN_BUFFER), out buffer)) buffer = 30000;
+			using (Options options = new Options(Opacity, Diagnostics.Level, buffer, value => Opacity = value))
+			{
+				if (options.ShowDialog(this) != DialogResult.OK)
+				{
+					Opacity = options.originalOpacity();
+					return;
+				}
+				Opacity = options.selectedOpacity();
+				m_saveData.SetValue(SaveData.Key.PD_OPACITY, Opacity.ToString(CultureInfo.InvariantCulture));
+				m_saveData.SetValue(SaveData.Key.PD_TRACE_LOGGING, options.SelectedDiagnosticLevel == DiagnosticLevel.Off ? "False" : "True");
+				string problem = Diagnostics.SetLevel(options.SelectedDiagnosticLevel);
+				if (problem != "") MessageBox.Show(this, problem, "Options");
+				string size = options.minBufferSize().ToString(CultureInfo.InvariantCulture);
+				foreach (MDIChild child in Sessions().Where(child => child.connectionData().getElement(ConnectionData.ATT_NAME_WIN_BUFFER) != size))
+				{
+					child.connectionData().SetWindow(ConnectionData.ATT_NAME_WIN_BUFFER, size);
+					SessionInvalidated("the minimum buffer size was changed");
+				}
+			}
 		}
 
 		// ---- Help ----

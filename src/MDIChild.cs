@@ -48,6 +48,9 @@ namespace FoxTerm
 	{
 		private readonly TerminalView terminal = new TerminalView();
 		private readonly Logger logger = new Logger();
+		private readonly MacroEngine macro;
+		private readonly XModem xmodem;
+		private Trigger m_trigger;
 		private TerminalFindDialog findDialog;
 		private Decoder decoder = Encoding.Latin1.GetDecoder();
 		private Encoding encoding = Encoding.Latin1;
@@ -70,6 +73,8 @@ namespace FoxTerm
 		private readonly ToolStripMenuItem stopLogItem = new ToolStripMenuItem("Stop Logging");
 		private readonly ToolStripMenuItem sendFileItem = new ToolStripMenuItem("Send Raw File...");
 		private readonly ToolStripMenuItem cancelSendItem = new ToolStripMenuItem("Cancel Raw File Send");
+		private readonly ToolStripMenuItem pauseMacroItem = new ToolStripMenuItem("Pause Macro");
+		private readonly ToolStripMenuItem stopMacroItem = new ToolStripMenuItem("Stop Macro");
 		protected ToolStripSeparator toolStripSeparator8 = new ToolStripSeparator();
 		protected ToolStripMenuItem xmodem128ByteCRC16ToolStripMenuItem = new ToolStripMenuItem("Send File by XMODEM (128-byte, CRC16)...");
 		protected ToolStripMenuItem toolStripMenuItem3 = new ToolStripMenuItem("Cancel XMODEM Transfer");
@@ -77,6 +82,9 @@ namespace FoxTerm
 		protected MDIChild(Form parent)
 		{
 			MdiParent = parent;
+			macro = new MacroEngine(this);
+			xmodem = new XModem(this);
+			m_trigger = NewTrigger();
 			Size = new Size(640, 420);
 			terminal.Input += TerminalInput;
 			terminal.TerminalResized += (columns, rows) => TerminalSizeChanged(columns, rows);
@@ -110,10 +118,19 @@ namespace FoxTerm
 			find.Click += (_, __) => ShowFind();
 			sendFileItem.Click += (_, __) => SendRawFileFromMenu();
 			cancelSendItem.Click += (_, __) => rawSendCancelled = true;
+			ToolStripMenuItem trigger = new ToolStripMenuItem("Trigger...");
+			trigger.Click += (_, __) => TriggerSetup();
+			ToolStripMenuItem runMacro = new ToolStripMenuItem("Run Macro...");
+			runMacro.Click += (_, __) => RunMacroFromMenu();
+			pauseMacroItem.Click += (_, __) => { if (macro.IsPaused) macro.Resume(); else macro.Pause(); };
+			stopMacroItem.Click += (_, __) => macro.Stop(false);
+			xmodem128ByteCRC16ToolStripMenuItem.Click += (_, __) => SendXModemFromMenu();
+			toolStripMenuItem3.Click += (_, __) => xmodem.CancelTransfer();
 			contextMenuStrip1.Items.AddRange(new ToolStripItem[] {
 				connectItem, disconnectItem, properties, new ToolStripSeparator(),
 				copy, copyLines, clear, find, new ToolStripSeparator(),
 				startLogItem, stopLogItem, logSettings, openLog, new ToolStripSeparator(),
+				trigger, runMacro, pauseMacroItem, stopMacroItem, new ToolStripSeparator(),
 				sendFileItem, cancelSendItem, toolStripSeparator8, xmodem128ByteCRC16ToolStripMenuItem, toolStripMenuItem3 });
 			contextMenuStrip1.Opening += (_, __) => UpdateMenus();
 			UpdateMenus();
@@ -154,7 +171,15 @@ namespace FoxTerm
 			{
 				SessionAutomation.Run(cd.AutomaticActionsTrusted, () => startLogging());
 			}
-			if (OpenSessionImpl(cd))
+			m_trigger.init(this, cd.getElement(ConnectionData.ATT_NAME_TRIGGER_SEQ), cd.getElement(ConnectionData.ATT_NAME_MACRO), cd.getElement(ConnectionData.ATT_NAME_EXTERNAL_SCRIPT));
+			bool opened = OpenSessionImpl(cd);
+			// The macro waits until the session has connected.
+			string startup = startupMacro();
+			if (startup != "" && !macro.IsRunning)
+			{
+				SessionAutomation.Run(cd.AutomaticActionsTrusted, () => macro.Play(startup, true));
+			}
+			if (opened)
 			{
 				ConnectedMenuOptionsThreadSafe();
 			}
@@ -220,6 +245,9 @@ namespace FoxTerm
 		protected override void OnFormClosed(FormClosedEventArgs e)
 		{
 			rawSendCancelled = true;
+			xmodem.CancelTransfer();
+			m_trigger.Stop();
+			macro.Stop(false);
 			try
 			{
 				ConnectionClose();
@@ -266,8 +294,10 @@ namespace FoxTerm
 			bool logging = logger.isLogging();
 			startLogItem.Enabled = !logging;
 			stopLogItem.Enabled = logging;
-			sendFileItem.Enabled = open && !transfer;
-			cancelSendItem.Enabled = transfer;
+			sendFileItem.Enabled = xmodem128ByteCRC16ToolStripMenuItem.Enabled = open && !transfer;
+			cancelSendItem.Enabled = toolStripMenuItem3.Enabled = transfer;
+			pauseMacroItem.Text = macro.IsPaused ? "Resume Macro" : "Pause Macro";
+			pauseMacroItem.Enabled = stopMacroItem.Enabled = macro.IsRunning;
 		}
 
 		/// <summary>
@@ -297,9 +327,11 @@ namespace FoxTerm
 		{
 			if (!isCurrent()) return;
 			ProtocolReplies.Add(text);
+			macro.Received(text);
 			Post(() =>
 			{
 				if (!isCurrent()) return;
+				m_trigger.checkTrigger(text);
 				if (m_haultRemoteHostPrinting) return;
 				if (isRawMode())
 				{
@@ -505,6 +537,56 @@ namespace FoxTerm
 			findDialog.Activate();
 		}
 
+		// ---- Trigger and macros ----
+
+		/// <summary>
+		/// The session's trigger runs its macro on this window's macro engine, which is fed the
+		/// received text; a macro still running is not started again.
+		/// </summary>
+		private Trigger NewTrigger()
+		{
+			return new Trigger(null, file => { if (!macro.IsRunning) macro.Play(file, false); }, null);
+		}
+
+		/// <summary>The trigger sequence, "" when none is set.</summary>
+		public string triggerSequence()
+		{
+			return m_trigger.triggerSequence();
+		}
+
+		/// <summary>Takes the sequence, macro and program of the given trigger (broadcast dialogs).</summary>
+		public void Trigger(Trigger trigger)
+		{
+			m_trigger.init(this, trigger.triggerSequence(), trigger.foxtermMacro(), trigger.externalScript());
+			StoreTrigger();
+		}
+
+		private void TriggerSetup()
+		{
+			using (TriggerDlg dialog = new TriggerDlg(this, m_trigger))
+			{
+				if (dialog.ShowDialog(this) == DialogResult.OK) StoreTrigger();
+			}
+		}
+
+		private void StoreTrigger()
+		{
+			ConnectionData data = connectionData();
+			data.SetTrigger(ConnectionData.ATT_NAME_TRIGGER_SEQ, m_trigger.triggerSequence());
+			data.SetTrigger(ConnectionData.ATT_NAME_MACRO, m_trigger.foxtermMacro());
+			data.SetTrigger(ConnectionData.ATT_NAME_EXTERNAL_SCRIPT, m_trigger.externalScript());
+			SessionChanged(alias() + " trigger was changed");
+		}
+
+		private void RunMacroFromMenu()
+		{
+			using (OpenFileDialog dialog = new OpenFileDialog())
+			{
+				dialog.Filter = "FoxTerm Macro Files (*.ftm)|*.ftm|All Files (*.*)|*.*";
+				if (dialog.ShowDialog(this) == DialogResult.OK) macro.Play(dialog.FileName, false);
+			}
+		}
+
 		// ---- File transfers ----
 
 		/// <summary>
@@ -538,6 +620,23 @@ namespace FoxTerm
 		internal void FileTransferUpdate(long sent, long total, int errors)
 		{
 			LogInfo("File transfer: " + sent + " of " + total + " bytes sent" + (errors > 0 ? ", " + errors + " retries" : "") + ".");
+		}
+
+		private void SendXModemFromMenu()
+		{
+			using (OpenFileDialog dialog = new OpenFileDialog())
+			{
+				dialog.Filter = "All Files (*.*)|*.*";
+				if (dialog.ShowDialog(this) != DialogResult.OK) return;
+				try
+				{
+					xmodem.sendFile(dialog.FileName);
+				}
+				catch (Exception error)
+				{
+					LogError(error.Message, "XMODEM");
+				}
+			}
 		}
 
 		private void SendRawFileFromMenu()
