@@ -159,6 +159,7 @@ namespace FoxTerm
 		internal bool OpenSessionFile(string path)
 		{
 			List<ConnectionData> sessions;
+			string details;
 			bool trusted = true;
 			try
 			{
@@ -168,8 +169,7 @@ namespace FoxTerm
 					document.Load(reader);
 				}
 				sessions = ReadSessions(document);
-				string details = SessionAutomation.Describe(document.CreateNavigator());
-				if (details.Length > 0) trusted = SessionAutomation.Review(this, details);
+				details = SessionAutomation.Describe(document.CreateNavigator());
 			}
 			catch (Exception error)
 			{
@@ -178,6 +178,7 @@ namespace FoxTerm
 				return false;
 			}
 			if (!AskToSave()) return false;
+			if (details.Length > 0) trusted = SessionAutomation.Review(this, details);
 			CloseSessions();
 			foreach (ConnectionData data in sessions)
 			{

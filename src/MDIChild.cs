@@ -132,8 +132,9 @@ namespace FoxTerm
 				startLogItem, stopLogItem, logSettings, openLog, new ToolStripSeparator(),
 				trigger, runMacro, pauseMacroItem, stopMacroItem, new ToolStripSeparator(),
 				sendFileItem, cancelSendItem, toolStripSeparator8, xmodem128ByteCRC16ToolStripMenuItem, toolStripMenuItem3 });
+			// Menus are brought up to date when they open; the connection of a subclass does not
+			// exist yet while this constructor runs.
 			contextMenuStrip1.Opening += (_, __) => UpdateMenus();
-			UpdateMenus();
 		}
 
 		// ---- What each kind of session supplies ----

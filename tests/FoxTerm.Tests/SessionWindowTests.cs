@@ -170,4 +170,41 @@ public sealed class SessionWindowTests : IDisposable
         Assert.Equal(new[] { typeof(COMData), typeof(TelnetData), typeof(SshData) }, second.Sessions().Select(child => child.connectionData().GetType()));
         Assert.False(second.SessionChanged);
     }
+
+    /// <summary>Answers every message box that opens with the given button, counting them.</summary>
+    static int Answering(string button, Action action)
+    {
+        int asked = 0;
+        using var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (_, _) =>
+        {
+            foreach (Form box in Application.OpenForms.Cast<Form>().Where(form => form.Modal).ToArray())
+            {
+                var answer = box.Controls.OfType<Button>().FirstOrDefault(control => control.Text.Replace("&", "") == button);
+                if (answer != null) { asked++; answer.PerformClick(); }
+            }
+        };
+        timer.Start();
+        action();
+        return asked;
+    }
+
+    [Fact]
+    public void AutomaticActionsRunOnlyWhenTheReviewIsAnsweredYes()
+    {
+        string log = Path.Combine(folder, "startup.log");
+        string file = SessionFile(
+            $"<COMPort><Connection><Port>{Path.Combine(folder, "no-port")}</Port></Connection><Logging><LogFilename>{log}</LogFilename><LogAtStartup>true</LogAtStartup></Logging></COMPort>" +
+            "<TelnetConnection><Connection><IPAddress>127.0.0.1</IPAddress><Port>1</Port></Connection></TelnetConnection>");
+
+        var refused = NewForm();
+        Assert.Equal(1, Answering("No", () => Assert.True(refused.OpenSessionFile(file))));
+        Assert.All(refused.Sessions(), child => Assert.False(child.connectionData().AutomaticActionsTrusted));
+        Assert.False(File.Exists(log));
+
+        var trusted = NewForm();
+        Assert.Equal(1, Answering("Yes", () => Assert.True(trusted.OpenSessionFile(file))));
+        Assert.All(trusted.Sessions(), child => Assert.True(child.connectionData().AutomaticActionsTrusted));
+        Assert.Equal(log, trusted.Sessions()[0].logging());
+    }
 }
