@@ -12,7 +12,7 @@ public class SessionToolsTests
     public void MacroSendsWaitsForTheReplyPausesAndStops(string macro)
     {
         using var session = new TelnetSession();
-        var engine = session.Child.Macro;
+        var engine = session.Macro;
         engine.Play(TelnetSession.MacroFile(macro), false);
         session.Expect("hello");
         engine.Pause();

@@ -33,6 +33,9 @@ sealed class TelnetSession : IDisposable
         Accept();
     }
 
+    /// <summary>The window's macro engine, the one its Run Macro menu plays on.</summary>
+    internal MacroEngine Macro => (MacroEngine)typeof(MDIChild).GetField("macro", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(Child);
+
     internal void Accept()
     {
         peer = Listener.AcceptTcpClient();
