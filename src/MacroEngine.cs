@@ -155,6 +155,7 @@ namespace FoxTerm
             {
                 Diagnostics.Record(DiagnosticEvent.MacroFailed, run.Id, run.Line, error: error);
                 child.LogError("Macro " + run.Name + " failed at line " + run.Line + ": " + error.Message, "Macro");
+                child.LogInfo("Macro " + run.Name + " failed at line " + run.Line + ".");
             }
             finally
             {
