@@ -160,7 +160,7 @@ public sealed class SshTests(SshServer server) : IClassFixture<SshServer>
         long id = session.Connection.CurrentId;
         session.Connection.Close();
         Assert.True(session.Ended);
-        Assert.True(sawCancel);
+        Assert.True(SpinWait.SpinUntil(() => sawCancel, 5000));
         Assert.Equal((id, (Exception)null), session.Ends.Single());
         Thread.Sleep(500);
         Assert.Equal(0, session.Connects);
