@@ -168,12 +168,13 @@ namespace FoxTerm
 		{
 			ApplyFormat(cd);
 			UpdateWindowTitle();
+			m_trigger.init(this, cd.getElement(ConnectionData.ATT_NAME_TRIGGER_SEQ), cd.getElement(ConnectionData.ATT_NAME_MACRO), cd.getElement(ConnectionData.ATT_NAME_EXTERNAL_SCRIPT));
+			// The subclass takes cd in OpenSessionImpl; logging and the startup macro read it there.
+			bool opened = OpenSessionImpl(cd);
 			if (cd.getElement(ConnectionData.ATTR_NAME_LOG_AT_STARTUP) == "true" && !logger.isLogging())
 			{
 				SessionAutomation.Run(cd.AutomaticActionsTrusted, () => startLogging());
 			}
-			m_trigger.init(this, cd.getElement(ConnectionData.ATT_NAME_TRIGGER_SEQ), cd.getElement(ConnectionData.ATT_NAME_MACRO), cd.getElement(ConnectionData.ATT_NAME_EXTERNAL_SCRIPT));
-			bool opened = OpenSessionImpl(cd);
 			// The macro waits until the session has connected.
 			string startup = startupMacro();
 			if (startup != "" && !macro.IsRunning)

@@ -39,11 +39,11 @@ public sealed class SessionWindowTests : IDisposable
 
     static TextBox Screen(MDIChild child) => (TextBox)child.Controls.OfType<TerminalView>().Single().Browser.Controls[0];
 
+    /// <summary>Key presses on the screen, as the keyboard gives them (Enter is CR).</summary>
     static void Type(MDIChild child, string keys)
     {
-        child.Activate();
-        Screen(child).Focus();
-        SendKeys.SendWait(keys);
+        var press = typeof(Control).GetMethod("OnKeyPress", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+        foreach (char key in keys) press.Invoke(Screen(child), new object[] { new KeyPressEventArgs(key) });
     }
 
     string SessionFile(string sessions)
@@ -63,7 +63,7 @@ public sealed class SessionWindowTests : IDisposable
             {
                 int count = stream.Read(buffer, 0, buffer.Length);
                 if (count == 0) break;
-                received.Append(Encoding.Latin1.GetString(buffer, 0, count));
+                received.Append(Encoding.GetEncoding(28591).GetString(buffer, 0, count));
             }
         });
         Until(() => reader.IsCompleted);
@@ -91,7 +91,7 @@ public sealed class SessionWindowTests : IDisposable
             Until(() => Screen(child).Text.Contains("hello from the peer"));
             Assert.Equal("peer: Connected", child.Text);
             // Enter is sent as the session's newline, CR NUL for Telnet.
-            Type(child, "ls{ENTER}");
+            Type(child, "ls\r");
             Assert.Contains("ls\r\0", ReadUntil(stream, "ls\r\0"));
         }
         finally
@@ -119,7 +119,7 @@ public sealed class SessionWindowTests : IDisposable
             peer.Flush();
             Until(() => Screen(child).Text.Contains("ping"));
             // Serial sessions send LF for Enter unless set otherwise.
-            Type(child, "pong{ENTER}");
+            Type(child, "pong\r");
             Assert.Equal("pong\n", ReadUntil(peer, "pong\n"));
         }
         finally
