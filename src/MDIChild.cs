@@ -333,7 +333,15 @@ namespace FoxTerm
 			Post(() =>
 			{
 				if (!isCurrent()) return;
-				m_trigger.checkTrigger(text);
+				try
+				{
+					m_trigger.checkTrigger(text);
+				}
+				catch (Exception error)
+				{
+					Trace(error);
+					LogError("The trigger's action could not be started: " + error.Message, "Trigger");
+				}
 				if (m_haultRemoteHostPrinting) return;
 				if (isRawMode())
 				{
