@@ -168,12 +168,13 @@ namespace FoxTerm
 		{
 			ApplyFormat(cd);
 			UpdateWindowTitle();
+			m_trigger.init(this, cd.getElement(ConnectionData.ATT_NAME_TRIGGER_SEQ), cd.getElement(ConnectionData.ATT_NAME_MACRO), cd.getElement(ConnectionData.ATT_NAME_EXTERNAL_SCRIPT));
+			// The subclass takes cd in OpenSessionImpl; logging and the startup macro read it there.
+			bool opened = OpenSessionImpl(cd);
 			if (cd.getElement(ConnectionData.ATTR_NAME_LOG_AT_STARTUP) == "true" && !logger.isLogging())
 			{
 				SessionAutomation.Run(cd.AutomaticActionsTrusted, () => startLogging());
 			}
-			m_trigger.init(this, cd.getElement(ConnectionData.ATT_NAME_TRIGGER_SEQ), cd.getElement(ConnectionData.ATT_NAME_MACRO), cd.getElement(ConnectionData.ATT_NAME_EXTERNAL_SCRIPT));
-			bool opened = OpenSessionImpl(cd);
 			// The macro waits until the session has connected.
 			string startup = startupMacro();
 			if (startup != "" && !macro.IsRunning)
@@ -332,7 +333,15 @@ namespace FoxTerm
 			Post(() =>
 			{
 				if (!isCurrent()) return;
-				m_trigger.checkTrigger(text);
+				try
+				{
+					m_trigger.checkTrigger(text);
+				}
+				catch (Exception error)
+				{
+					Trace(error);
+					LogError("The trigger's action could not be started: " + error.Message, "Trigger");
+				}
 				if (m_haultRemoteHostPrinting) return;
 				if (isRawMode())
 				{
