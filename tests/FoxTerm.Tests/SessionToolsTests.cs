@@ -13,7 +13,7 @@ public class SessionToolsTests
     {
         using var session = new TelnetSession();
         var engine = session.Macro;
-        engine.Play(TelnetSession.MacroFile(macro), false);
+        engine.Play(session.MacroFile(macro), false);
         session.Expect("hello");
         engine.Pause();
         Assert.DoesNotContain("done", session.Quiet(300));
@@ -33,7 +33,7 @@ public class SessionToolsTests
         using var session = new TelnetSession();
         using var dialog = new TriggerDlg(session.Child, new Trigger());
         dialog.Controls["textBoxTrigger"].Text = "login:";
-        dialog.Controls["textBoxFTM"].Text = TelnetSession.MacroFile("SendLine(root)\n");
+        dialog.Controls["textBoxFTM"].Text = session.MacroFile("SendLine(root)\n");
         dialog.Show();
         ((System.Windows.Forms.Button)dialog.Controls["button1"]).PerformClick();
         session.Child.Trigger(dialog.trigger());

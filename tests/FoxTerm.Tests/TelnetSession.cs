@@ -55,10 +55,13 @@ sealed class TelnetSession : IDisposable
         Assert.True(condition());
     }
 
-    internal static string MacroFile(string text)
+    readonly List<string> files = new();
+
+    internal string MacroFile(string text)
     {
         string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".ftm");
         File.WriteAllText(path, text);
+        files.Add(path);
         return path;
     }
 
@@ -92,5 +95,6 @@ sealed class TelnetSession : IDisposable
         Parent.Dispose();
         peer?.Close();
         Listener.Stop();
+        files.ForEach(File.Delete);
     }
 }
