@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using System.Windows.Forms;
-using System.Xml;
 
 namespace FoxTerm;
 
@@ -12,13 +11,10 @@ namespace FoxTerm;
 /// </summary>
 sealed class SshDialog : Form
 {
-    static readonly string[] Newlines = ["LF", "CR", "CRLF"];
-    static readonly string[] Encodings = ["Latin-1", "UTF-8", "ASCII"];
     readonly SshData data;
     readonly TextBox alias, host, port, user, keyFile, secret;
     readonly RadioButton password, privateKey;
-    readonly ComboBox newline, encoding;
-    readonly CheckBox echo;
+    readonly SessionFormatFields format;
 
     internal SshDialog(SshData data)
     {
@@ -26,7 +22,7 @@ sealed class SshDialog : Form
         Text = "SSH settings";
         FormBorderStyle = FormBorderStyle.FixedDialog;
         StartPosition = FormStartPosition.CenterParent;
-        ClientSize = new Size(420, 350);
+        ClientSize = new Size(420, 390);
         MinimizeBox = MaximizeBox = false;
         ShowInTaskbar = false;
         alias = Field("Alias", 12);
@@ -46,24 +42,20 @@ sealed class SshDialog : Form
         secret = Field("Password", 180);
         secret.UseSystemPasswordChar = true;
         var note = new Label { Text = "Or the key's passphrase. Used once, never saved.", Left = 110, Top = 204, Width = 298 };
-        newline = Choice("Newline sent", 232, Newlines);
-        encoding = Choice("Encoding", 260, Encodings);
-        echo = new CheckBox { Text = "Local echo", Left = 110, Top = 288, Width = 150 };
-        Controls.AddRange([new Label { Text = "Login", Left = 12, Top = 126, Width = 95 }, password, privateKey, browse, note, echo]);
+        format = new SessionFormatFields(this, 232, ["LF", "CR", "CRLF"]);
+        Controls.AddRange([new Label { Text = "Login", Left = 12, Top = 126, Width = 95 }, password, privateKey, browse, note]);
 
-        alias.Text = ((XmlElement)data.xmlElement(new XmlDocument())).GetAttribute(ConnectionData.ATTR_NAME_ALIAS);
+        alias.Text = SessionFormatFields.StoredAlias(data);
         host.Text = data.getElement(SshData.ELEM_NAME_HOST);
         port.Text = data.getElement(SshData.ELEM_NAME_PORT);
         user.Text = data.getElement(SshData.ELEM_NAME_USER);
         privateKey.Checked = data.getElement(SshData.ELEM_NAME_AUTHENTICATION) == "PrivateKey";
         password.Checked = !privateKey.Checked;
         keyFile.Text = data.getElement(SshData.ELEM_NAME_KEY_FILE);
-        newline.SelectedIndex = Math.Max(0, Array.IndexOf(Newlines, data.getElement(ConnectionData.ATTR_NAME_NEWLINE)));
-        encoding.SelectedIndex = Math.Max(0, Array.IndexOf(Encodings, data.getElement(ConnectionData.ATTR_NAME_ENCODING)));
-        echo.Checked = data.getElement(ConnectionData.ATTR_NAME_ECHO) == "true";
+        format.Load(data);
 
-        var ok = new Button { Text = "OK", Left = 250, Top = 318, DialogResult = DialogResult.OK };
-        var cancel = new Button { Text = "Cancel", Left = 333, Top = 318, DialogResult = DialogResult.Cancel };
+        var ok = new Button { Text = "OK", Left = 250, Top = 358, DialogResult = DialogResult.OK };
+        var cancel = new Button { Text = "Cancel", Left = 333, Top = 358, DialogResult = DialogResult.Cancel };
         ok.Click += (_, _) => Accept();
         Controls.AddRange([ok, cancel]);
         AcceptButton = ok;
@@ -73,14 +65,6 @@ sealed class SshDialog : Form
     TextBox Field(string label, int top)
     {
         var box = new TextBox { Left = 110, Top = top, Width = 298 };
-        Controls.AddRange([new Label { Text = label, Left = 12, Top = top + 2, Width = 95 }, box]);
-        return box;
-    }
-
-    ComboBox Choice(string label, int top, string[] values)
-    {
-        var box = new ComboBox { Left = 110, Top = top, Width = 120, DropDownStyle = ComboBoxStyle.DropDownList };
-        box.Items.AddRange(values);
         Controls.AddRange([new Label { Text = label, Left = 12, Top = top + 2, Width = 95 }, box]);
         return box;
     }
@@ -102,9 +86,7 @@ sealed class SshDialog : Form
         }
         Login(data);
         data.SetAlias(ConnectionData.ATTR_NAME_ALIAS, alias.Text.Trim());
-        data.SetFormat(ConnectionData.ATTR_NAME_NEWLINE, Newlines[newline.SelectedIndex]);
-        data.SetFormat(ConnectionData.ATTR_NAME_ENCODING, Encodings[encoding.SelectedIndex]);
-        data.SetFormat(ConnectionData.ATTR_NAME_ECHO, echo.Checked ? "true" : "false");
+        format.Store(data);
         data.PendingSecret = secret.Text.Length > 0 ? secret.Text : null;
         secret.Clear();
     }
