@@ -6,15 +6,34 @@ public class MacroValidationTests
 {
     const string OldSyntax = "// log in\nSendLine(\"root\");  // user\n\nWaitChar($, 50)\nSendLine(echo $HOME)\nSendHex(0D 0A)\n";
 
-    static (string Report, int Code) Report(string macro)
+    /// <summary>Checks the macro through MacroValidation, or through the program's command line.</summary>
+    static (string Report, int Code) Report(string macro, bool commandLine = false)
     {
         string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);
         try
         {
             File.WriteAllText(Path.Combine(folder, "m.ftm"), macro);
-            MacroValidation.Report(Path.Combine(folder, "m.ftm"), Path.Combine(folder, "report.txt"));
-            return (File.ReadAllText(Path.Combine(folder, "report.txt")), Environment.ExitCode);
+            int code;
+            if (commandLine)
+            {
+                string program = typeof(MacroValidation).Assembly.Location;
+                bool mono = Type.GetType("Mono.Runtime") != null;
+                var start = new System.Diagnostics.ProcessStartInfo(mono ? "mono" : program, (mono ? $"\"{program}\" " : "") + "m.ftm report.txt")
+                    { UseShellExecute = false, WorkingDirectory = folder };
+                // Without a display any window would fail; per-user files would land in the folder.
+                start.EnvironmentVariables.Remove("DISPLAY");
+                start.EnvironmentVariables["HOME"] = folder;
+                using var process = System.Diagnostics.Process.Start(start);
+                Assert.True(process.WaitForExit(60000));
+                code = process.ExitCode;
+            }
+            else
+            {
+                MacroValidation.Report(Path.Combine(folder, "m.ftm"), Path.Combine(folder, "report.txt"));
+                code = Environment.ExitCode;
+            }
+            return (File.ReadAllText(Path.Combine(folder, "report.txt")), code);
         }
         finally { Directory.Delete(folder, true); Environment.ExitCode = 0; }
     }
@@ -34,6 +53,14 @@ public class MacroValidationTests
     public void FaultyMacroReportsLine(string macro, string report)
     {
         Assert.Equal((report, 1), Report(macro));
+    }
+
+    [Theory]
+    [InlineData("SendLine(a)\n", "Valid macro. No commands executed.", 0)]
+    [InlineData("Fetch(a)\n", "Line 1 - Unknown command.", 1)]
+    public void CommandLineChecksTheMacroWithoutAWindow(string macro, string report, int code)
+    {
+        Assert.Equal((report, code), Report(macro, commandLine: true));
     }
 
     [Fact]

@@ -27,7 +27,8 @@ public sealed class SessionWindowTests : IDisposable
 
     public void Dispose()
     {
-        foreach (var form in forms) { form.Close(); form.Dispose(); }
+        // A changed session asks whether to save it.
+        foreach (var form in forms) { Answering("No", form.Close); form.Dispose(); }
         Directory.Delete(folder, true);
     }
 
@@ -36,6 +37,9 @@ public sealed class SessionWindowTests : IDisposable
         for (int i = 0; i < 1000 && !condition(); i++) { Application.DoEvents(); Thread.Sleep(10); }
         Assert.True(condition());
     }
+
+    static void Menu(Form1 form, string item) =>
+        form.MainMenuStrip.Items.OfType<ToolStripMenuItem>().SelectMany(menu => menu.DropDownItems.OfType<ToolStripMenuItem>()).Single(entry => entry.Text == item).PerformClick();
 
     static TextBox Screen(MDIChild child) => (TextBox)child.Controls.OfType<TerminalView>().Single().Browser.Controls[0];
 
@@ -171,8 +175,8 @@ public sealed class SessionWindowTests : IDisposable
         Assert.False(second.SessionChanged);
     }
 
-    /// <summary>Answers every message box that opens with the given button, counting them.</summary>
-    static int Answering(string button, Action action)
+    /// <summary>Answers every message box that opens with the given button (after fill, if given), counting them.</summary>
+    static int Answering(string button, Action action, Action<Form> fill = null)
     {
         int asked = 0;
         using var timer = new System.Windows.Forms.Timer { Interval = 50 };
@@ -180,6 +184,7 @@ public sealed class SessionWindowTests : IDisposable
         {
             foreach (Form box in Application.OpenForms.Cast<Form>().Where(form => form.Modal).ToArray())
             {
+                fill?.Invoke(box);
                 var answer = box.Controls.OfType<Button>().FirstOrDefault(control => control.Text.Replace("&", "") == button);
                 if (answer != null) { asked++; answer.PerformClick(); }
             }
@@ -206,5 +211,71 @@ public sealed class SessionWindowTests : IDisposable
         Assert.Equal(1, Answering("Yes", () => Assert.True(trusted.OpenSessionFile(file))));
         Assert.All(trusted.Sessions(), child => Assert.True(child.connectionData().AutomaticActionsTrusted));
         Assert.Equal(log, trusted.Sessions()[0].logging());
+    }
+
+    [Fact]
+    public void OptionsReachTheMainWindowDiagnosticsAndEverySession()
+    {
+        var form = NewForm();
+        foreach (string port in new[] { "1", "2" })
+        {
+            var telnet = new TelnetData();
+            telnet.SetConn(TelnetData.ELEM_NAME_IP_ADDRESS, "127.0.0.1");
+            telnet.SetConn(TelnetData.ELEM_NAME_PORT, port);
+            form.OpenConnection(telnet);
+        }
+        var store = new RollingDiagnosticStore(Path.Combine(folder, "Logs"), RollingDiagnosticStore.DefaultFileBytes, RollingDiagnosticStore.DefaultFileCount);
+        var previous = Diagnostics.ExchangeForTests(new DiagnosticLog(store, DiagnosticLevel.Off, 16, () => DateTime.UtcNow));
+        try
+        {
+            // OK on Options, and on the note that the level's preference file is not set up here.
+            Answering("OK", () => Menu(form, "&Options..."), box =>
+            {
+                if (!(box is Options)) return;
+                ((ComboBox)box.Controls["transparencyDropDown"]).SelectedIndex = 3;
+                ((ComboBox)box.Controls["stackTraceLogging"]).SelectedIndex = 1;
+                box.Controls["m_minBufferSize"].Text = "50000";
+            });
+            Assert.Equal(0.7, form.Opacity, 2);
+            Assert.Equal(DiagnosticLevel.Enabled, Diagnostics.Level);
+            Assert.All(form.Sessions(), child => Assert.Equal("50000", child.connectionData().getElement(ConnectionData.ATT_NAME_WIN_BUFFER)));
+            Assert.True(form.SessionChanged);
+        }
+        finally
+        {
+            Diagnostics.ExchangeForTests(previous)?.Dispose();
+        }
+    }
+
+    [Fact]
+    public void SessionFileReopensWithItsWindowLayout()
+    {
+        string file = SessionFile(string.Concat(Enumerable.Repeat("<TelnetConnection><Connection><IPAddress>127.0.0.1</IPAddress><Port>1</Port></Connection></TelnetConnection>", 2)));
+        var first = NewForm();
+        Assert.True(first.OpenSessionFile(file));
+        Menu(first, "Tile &Vertically");
+        first.Sessions()[1].Bounds = new System.Drawing.Rectangle(40, 30, 300, 200);
+        var layout = first.Sessions().Select(child => child.Bounds).ToArray();
+        first.Close();
+
+        var second = NewForm();
+        Assert.True(second.OpenSessionFile(file));
+        Assert.Equal(layout, second.Sessions().Select(child => child.Bounds));
+    }
+
+    [Fact]
+    public void FindFromTheSessionMenuSelectsWrittenText()
+    {
+        using var session = new TelnetSession();
+        session.Send("alpha\r\nthe needle here\r\n");
+        Until(() => Screen(session.Child).Text.Contains("needle"));
+        session.Child.ContextMenuStrip.Items.OfType<ToolStripMenuItem>().Single(item => item.Text == "Find...").PerformClick();
+        var find = Application.OpenForms.OfType<TerminalFindDialog>().Single();
+        find.Controls["query"].Text = "NEEDLE";
+        ((Button)find.Controls["findNext"]).PerformClick();
+        Until(() => Screen(session.Child).SelectedText == "needle");
+        find.Controls["query"].Text = "haystack";
+        ((Button)find.Controls["findNext"]).PerformClick();
+        Until(() => find.Controls["result"].Visible && find.Controls["result"].Text == "Text not found.");
     }
 }
