@@ -54,12 +54,7 @@ sealed class SshDialog : Form
         keyFile.Text = data.getElement(SshData.ELEM_NAME_KEY_FILE);
         format.Load(data);
 
-        var ok = new Button { Text = "OK", Left = 250, Top = 358, DialogResult = DialogResult.OK };
-        var cancel = new Button { Text = "Cancel", Left = 333, Top = 358, DialogResult = DialogResult.Cancel };
-        ok.Click += (_, _) => Accept();
-        Controls.AddRange([ok, cancel]);
-        AcceptButton = ok;
-        CancelButton = cancel;
+        SessionFormatFields.Buttons(this, 358, Accept);
     }
 
     TextBox Field(string label, int top)
@@ -73,22 +68,18 @@ sealed class SshDialog : Form
     /// Checks the login fields through SshSettings on a scratch copy; the data changes only when
     /// they pass, and a failure keeps the dialog open with SshSettings' message.
     /// </summary>
-    void Accept()
+    string Accept()
     {
         SshData check = new();
         Login(check);
         try { _ = new SshSettings(check); }
-        catch (ArgumentException error)
-        {
-            MessageBox.Show(this, error.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
-            DialogResult = DialogResult.None;
-            return;
-        }
+        catch (ArgumentException error) { return error.Message; }
         Login(data);
         data.SetAlias(ConnectionData.ATTR_NAME_ALIAS, alias.Text.Trim());
         format.Store(data);
         data.PendingSecret = secret.Text.Length > 0 ? secret.Text : null;
         secret.Clear();
+        return null;
     }
 
     void Login(SshData target)
