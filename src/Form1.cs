@@ -111,7 +111,6 @@ namespace FoxTerm
 
 		// ---- The session file ----
 
-		internal string SessionFile { get { return m_sessionFile; } }
 		internal bool SessionChanged { get { return m_sessionChanged; } }
 
 		/// <summary>Marks the session file changed: the title shows it and leaving asks to save.</summary>
