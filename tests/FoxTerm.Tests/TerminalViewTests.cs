@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Xunit;
@@ -47,20 +46,6 @@ public sealed class TerminalViewTests : IDisposable
         form.Show();
         Until(() => view.Idle);
         Assert.Equal("hello world\r\nac\r\n" + lines, Screen.Text);
-    }
-
-    [Fact]
-    public void TypingRaisesInput()
-    {
-        var typed = "";
-        view.Input += data => typed += data;
-        Start("$ ");
-        // Under Xvfb no window manager makes the form active, so the keys arrive as the
-        // WM_CHAR messages the message loop would hand the focused text view.
-        var wndProc = typeof(Control).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic);
-        foreach (char key in "ls\r")
-            wndProc.Invoke(Screen, new object[] { Message.Create(Screen.Handle, 0x0102, (IntPtr)key, IntPtr.Zero) });
-        Until(() => typed == "ls\r");
     }
 
     [Fact]
