@@ -12,7 +12,6 @@ internal sealed class TelnetConnection : IDisposable
     // Longer than the socket's own 5 s send timeout, so the socket's error is usually the one
     // reported.
     const int SendDeadline = 10000;
-    static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
     /// <summary>
     /// Lock order is always operationGate then stateGate. operationGate serializes Open, Close
     /// and Dispose; stateGate guards current, latestId and each connection's flags.
@@ -109,7 +108,7 @@ internal sealed class TelnetConnection : IDisposable
                 byte[] data = connection.Raw ? buffer.Take(count).ToArray()
                     : connection.Parser.Feed(buffer, count, reply => Enqueue(connection, reply, false));
                 if (data.Length > 0 && IsActive(connection))
-                    SessionTextReceived?.Invoke(connection.Id, Latin1.GetString(data));
+                    SessionTextReceived?.Invoke(connection.Id, Encoding.Latin1.GetString(data));
             }
         }
         catch (Exception error)
