@@ -424,6 +424,7 @@ namespace FoxTerm
 				try
 				{
 					log.Export(dialog.FileName);
+					Diagnostics.Record(DiagnosticEvent.DiagnosticsExported, Guid.Empty);
 					MessageBox.Show(this, "Diagnostics were exported to " + dialog.FileName + ".", "Export Diagnostics");
 				}
 				catch (Exception error)

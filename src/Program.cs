@@ -25,6 +25,11 @@ namespace FoxTerm
 				Application.SetCompatibleTextRenderingDefault(false);
 				Application.Run(new Form1(args.Length > 0 ? args[0] : null));
 			}
+			catch (Exception error)
+			{
+				Diagnostics.Record(DiagnosticEvent.ApplicationFailure, Guid.Empty, error: error);
+				throw;
+			}
 			finally
 			{
 				Diagnostics.Shutdown();
