@@ -111,7 +111,6 @@ namespace FoxTerm
 
 		// ---- The session file ----
 
-		internal string SessionFile { get { return m_sessionFile; } }
 		internal bool SessionChanged { get { return m_sessionChanged; } }
 
 		/// <summary>Marks the session file changed: the title shows it and leaving asks to save.</summary>
@@ -425,6 +424,7 @@ namespace FoxTerm
 				try
 				{
 					log.Export(dialog.FileName);
+					Diagnostics.Record(DiagnosticEvent.DiagnosticsExported, Guid.Empty);
 					MessageBox.Show(this, "Diagnostics were exported to " + dialog.FileName + ".", "Export Diagnostics");
 				}
 				catch (Exception error)
