@@ -25,20 +25,10 @@ namespace FoxTerm
 
 		public ConnectionDlg(int x, int y)
 		{
-			Text = "Serial Session";
-			FormBorderStyle = FormBorderStyle.FixedDialog;
-			MinimizeBox = MaximizeBox = false;
-			ShowInTaskbar = false;
-			StartPosition = FormStartPosition.Manual;
-			Location = new Point(x + 60, y + 60);
-			ClientSize = new Size(345, 370);
+			SessionFormatFields.Dialog(this, "Serial Session", x, y, 370,
+				"Port:", "Baud:", "Parity:", "Data bits:", "Stop bits:", "Handshake:", "Alias:");
 			port.Items.AddRange(SerialPort.GetPortNames());
 			baud.Items.AddRange(new object[] { "1200", "2400", "4800", "9600", "19200", "38400", "57600", "115200", "230400" });
-			string[] labels = { "Port:", "Baud:", "Parity:", "Data bits:", "Stop bits:", "Handshake:", "Alias:" };
-			for (int i = 0; i < labels.Length; i++)
-			{
-				Controls.Add(new Label { Text = labels[i], Left = 12, Top = 15 + 28 * i, AutoSize = true });
-			}
 			Controls.AddRange(new Control[] { port, baud, parity, dataBits, stopBits, handshake, aliasBox });
 			format = new SessionFormatFields(this, 208, new[] { "LF", "CR", "CRLF" });
 			SessionFormatFields.Buttons(this, 330, Accept);
@@ -104,6 +94,22 @@ namespace FoxTerm
 				form.Controls.Add(new Label { Text = labels[i], Left = 12, Top = top + 3 + 28 * i, AutoSize = true });
 			}
 			form.Controls.AddRange(new Control[] { newline, output, encoding, echo });
+		}
+
+		/// <summary>A fixed dialog 60 px from the main window at (x, y), with one label a row.</summary>
+		internal static void Dialog(Form form, string title, int x, int y, int height, params string[] labels)
+		{
+			form.Text = title;
+			form.FormBorderStyle = FormBorderStyle.FixedDialog;
+			form.MinimizeBox = form.MaximizeBox = false;
+			form.ShowInTaskbar = false;
+			form.StartPosition = FormStartPosition.Manual;
+			form.Location = new Point(x + 60, y + 60);
+			form.ClientSize = new Size(345, height);
+			for (int i = 0; i < labels.Length; i++)
+			{
+				form.Controls.Add(new Label { Text = labels[i], Left = 12, Top = 15 + 28 * i, AutoSize = true });
+			}
 		}
 
 		internal static ComboBox List(int left, int top, params string[] items)

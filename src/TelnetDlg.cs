@@ -1,5 +1,4 @@
 using System;
-using System.Drawing;
 using System.Globalization;
 using System.Windows.Forms;
 
@@ -21,18 +20,8 @@ namespace FoxTerm
 
 		public TelnetDlg(int x, int y)
 		{
-			Text = "Telnet Session";
-			FormBorderStyle = FormBorderStyle.FixedDialog;
-			MinimizeBox = MaximizeBox = false;
-			ShowInTaskbar = false;
-			StartPosition = FormStartPosition.Manual;
-			Location = new Point(x + 60, y + 60);
-			ClientSize = new Size(345, 330);
-			string[] labels = { "Address:", "Port:", "Keep alive (min):", "Keep alive text:", "Alias:" };
-			for (int i = 0; i < labels.Length; i++)
-			{
-				Controls.Add(new Label { Text = labels[i], Left = 12, Top = 15 + 28 * i, AutoSize = true });
-			}
+			SessionFormatFields.Dialog(this, "Telnet Session", x, y, 330,
+				"Address:", "Port:", "Keep alive (min):", "Keep alive text:", "Alias:");
 			Controls.AddRange(new Control[] { address, port, keepAlive, keepAliveCommand, aliasBox });
 			new ToolTip().SetToolTip(keepAliveCommand, "Sent after the given minutes without received text. \\n is LF, \\r is CR, [NOP] is the Telnet no-operation command.");
 			format = new SessionFormatFields(this, 152, new[] { "telnet", "CRLF", "CR", "LF" });
