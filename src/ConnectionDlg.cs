@@ -131,16 +131,13 @@ namespace FoxTerm
 		/// <summary>OK and Cancel; OK keeps the dialog open while accept returns a message.</summary>
 		internal static void Buttons(Form form, int top, Func<string> accept)
 		{
-			Button ok = new Button { Text = "OK", Left = form.ClientSize.Width - 170, Top = top, DialogResult = DialogResult.OK };
+			Button ok = new Button { Text = "OK", Left = form.ClientSize.Width - 170, Top = top };
 			Button cancel = new Button { Text = "Cancel", Left = form.ClientSize.Width - 87, Top = top, DialogResult = DialogResult.Cancel };
 			ok.Click += (_, __) =>
 			{
 				string problem = accept();
-				if (problem != null)
-				{
-					MessageBox.Show(form, problem, form.Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
-					form.DialogResult = DialogResult.None;
-				}
+				if (problem != null) MessageBox.Show(form, problem, form.Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+				else form.DialogResult = DialogResult.OK;
 			};
 			form.Controls.AddRange(new Control[] { ok, cancel });
 			form.AcceptButton = ok;

@@ -167,8 +167,8 @@ namespace FoxTerm
 				}
 			}
 
-			// Nothing is written to m_connData unless both fields pass. On failure DialogResult is
-			// reset so the form stays open.
+			// Nothing is written to m_connData unless both fields pass. Only then is DialogResult
+			// set to OK, which closes the form; on failure it stays open for a retry.
 			if (bValidationFail == false)
 			{
 				m_connData.SetLog (ConnectionData.ATTR_NAME_LOG_FILENAME, m_textLogFile.Text);
@@ -187,9 +187,8 @@ namespace FoxTerm
 				// the value reads back.
 				String sDailyLogTime = m_textBoxHr.Text + ":" + m_textBoxMin.Text + (String) m_dropAMPM.Items[m_dropAMPM.SelectedIndex];
 				m_connData.SetLog(ConnectionData.ATTR_NAME_LOG_NEW_LOG_TIME, sDailyLogTime);
+				DialogResult = System.Windows.Forms.DialogResult.OK;
 			}
-			else
-				DialogResult = System.Windows.Forms.DialogResult.None; //please retry.
 		}
 
 		private void cancelBtn_Click(object sender, System.EventArgs e)
@@ -450,7 +449,6 @@ namespace FoxTerm
             //
             // okBtn
             //
-            okBtn.DialogResult = System.Windows.Forms.DialogResult.OK;
             okBtn.Location = new System.Drawing.Point(238, 276);
             okBtn.Name = "okBtn";
             okBtn.Size = new System.Drawing.Size(75, 23);

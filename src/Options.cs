@@ -123,9 +123,9 @@ namespace FoxTerm
 		{
 			if (!IsValidMinimumBufferSize(m_minBufferSize.Text)) {
 				MessageBox.Show("Please enter a whole number greater than 1024 and no greater than 2147483647. The default is 30000.", "Invalid Minimum Buffer Size");
-				// Keeps the dialog open, because button1's DialogResult would otherwise close it
-				// with OK.
-				DialogResult = DialogResult.None;
+			} else {
+				// Only an accepted value closes the dialog with OK; button1 itself has no DialogResult.
+				DialogResult = DialogResult.OK;
 			}
 		}
 
@@ -164,7 +164,6 @@ namespace FoxTerm
 			// 
 			// button1
 			// 
-			this.button1.DialogResult = DialogResult.OK;
 			this.button1.Location = new Point(300, 285);
 			this.button1.Name = "button1";
 			this.button1.Size = new Size(75, 23);

@@ -175,19 +175,23 @@ public sealed class SessionWindowTests : IDisposable
         Assert.False(second.SessionChanged);
     }
 
-    /// <summary>Answers every message box that opens with the given button (after fill, if given), counting them.</summary>
+    /// <summary>Answers every message box that opens, the newest first, with the given button (after fill, if given), counting them.</summary>
     static int Answering(string button, Action action, Action<Form> fill = null)
     {
         int asked = 0;
+        Form pending = null;
         using var timer = new System.Windows.Forms.Timer { Interval = 50 };
         timer.Tick += (_, _) =>
         {
-            foreach (Form box in Application.OpenForms.Cast<Form>().Where(form => form.Modal).ToArray())
-            {
-                fill?.Invoke(box);
-                var answer = box.Controls.OfType<Button>().FirstOrDefault(control => control.Text.Replace("&", "") == button);
-                if (answer != null) { asked++; answer.PerformClick(); }
-            }
+            Form box = Application.OpenForms.Cast<Form>().LastOrDefault(form => form.Modal);
+            if (box == null || box == pending) return;
+            fill?.Invoke(box);
+            var answer = box.Controls.OfType<Button>().FirstOrDefault(control => control.Text.Replace("&", "") == button);
+            if (answer == null) return;
+            // Clicked from the message loop, not from this tick, so a box the click opens is answered too.
+            asked++;
+            pending = box;
+            box.BeginInvoke((Action)(() => { pending = null; answer.PerformClick(); }));
         };
         timer.Start();
         action();
@@ -228,14 +232,18 @@ public sealed class SessionWindowTests : IDisposable
         var previous = Diagnostics.ExchangeForTests(new DiagnosticLog(store, DiagnosticLevel.Off, 16, () => DateTime.UtcNow));
         try
         {
-            // OK on Options, and on the note that the level's preference file is not set up here.
+            // OK on Options, on its refusal of a too small buffer, on Options again with the buffer
+            // corrected, and on the note that the level's preference file is not set up here.
+            int refused = 0;
             Answering("OK", () => Menu(form, "&Options..."), box =>
             {
+                if (box.Text == "Invalid Minimum Buffer Size") refused++;
                 if (!(box is Options)) return;
                 ((ComboBox)box.Controls["transparencyDropDown"]).SelectedIndex = 3;
                 ((ComboBox)box.Controls["stackTraceLogging"]).SelectedIndex = 1;
-                box.Controls["m_minBufferSize"].Text = "50000";
+                box.Controls["m_minBufferSize"].Text = refused == 0 ? "12" : "50000";
             });
+            Assert.Equal(1, refused);
             Assert.Equal(0.7, form.Opacity, 2);
             Assert.Equal(DiagnosticLevel.Enabled, Diagnostics.Level);
             Assert.All(form.Sessions(), child => Assert.Equal("50000", child.connectionData().getElement(ConnectionData.ATT_NAME_WIN_BUFFER)));
@@ -245,6 +253,22 @@ public sealed class SessionWindowTests : IDisposable
         {
             Diagnostics.ExchangeForTests(previous)?.Dispose();
         }
+    }
+
+    [Fact]
+    public void NewSessionDialogStaysOpenWithItsEntriesAfterARefusal()
+    {
+        var form = NewForm();
+        int refused = 0;
+        Answering("OK", () => Menu(form, "New &Telnet Session..."), box =>
+        {
+            if (!(box is TelnetDlg)) { refused++; return; }
+            TextBox[] fields = box.Controls.OfType<TextBox>().ToArray();   // address, port, keep-alive, its text, alias
+            if (refused == 0) { fields[0].Text = "not a host!"; fields[1].Text = "1"; fields[4].Text = "kept"; }
+            else fields[0].Text = "127.0.0.1";
+        });
+        Assert.Equal(1, refused);
+        Assert.Equal("kept", SessionFormatFields.StoredAlias(Assert.Single(form.Sessions()).connectionData()));
     }
 
     [Fact]
