@@ -476,7 +476,7 @@ namespace FoxTerm
 			m_arranging = false;
 		}
 
-		/// <summary>Tabbed: every child maximized, with a tab for each above them.</summary>
+		/// <summary>Tabbed: the active child maximized, which carries to each child activated next, with a tab for each above them.</summary>
 		private void SetTabbed(bool tabbed)
 		{
 			m_tabbedItem.Checked = tabbed;
@@ -484,8 +484,9 @@ namespace FoxTerm
 			m_arranging = true;
 			foreach (Form child in MdiChildren)
 			{
-				child.WindowState = tabbed ? FormWindowState.Maximized : FormWindowState.Normal;
+				if (!tabbed) child.WindowState = FormWindowState.Normal;
 			}
+			if (tabbed && ActiveMdiChild != null) ActiveMdiChild.WindowState = FormWindowState.Maximized;
 			m_arranging = false;
 			SelectTab();
 		}

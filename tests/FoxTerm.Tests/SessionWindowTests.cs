@@ -288,6 +288,34 @@ public sealed class SessionWindowTests : IDisposable
     }
 
     [Fact]
+    public void TabbedWindowsShowEachSessionFillingTheMainWindowAndReopenTabbed()
+    {
+        string file = SessionFile(string.Concat(Enumerable.Repeat("<TelnetConnection><Connection><IPAddress>127.0.0.1</IPAddress><Port>1</Port></Connection></TelnetConnection>", 3)));
+        var first = NewForm();
+        Assert.True(first.OpenSessionFile(file));
+        Menu(first, "Tabbed Windows");
+        AssertActiveFills(first);
+        first.Controls.OfType<TabControl>().Single().SelectedIndex = 0;
+        Assert.Same(first.Sessions()[0], first.ActiveMdiChild);
+        AssertActiveFills(first);
+        Answering("No", first.Close);
+
+        var second = NewForm();
+        Assert.True(second.OpenSessionFile(file));
+        AssertActiveFills(second);
+        Menu(second, "Tabbed Windows");
+        Assert.All(second.Sessions(), child => Assert.Equal(FormWindowState.Normal, child.WindowState));
+        Assert.True(second.ActiveMdiChild.Width < second.Controls.OfType<MdiClient>().Single().ClientSize.Width);
+    }
+
+    static void AssertActiveFills(Form1 form)
+    {
+        Application.DoEvents();
+        var area = form.Controls.OfType<MdiClient>().Single().ClientSize;
+        Assert.True(form.ActiveMdiChild.Width >= area.Width && form.ActiveMdiChild.Height >= area.Height, form.ActiveMdiChild.Size + " in " + area);
+    }
+
+    [Fact]
     public void FindFromTheSessionMenuSelectsWrittenText()
     {
         using var session = new TelnetSession();
