@@ -57,6 +57,7 @@ namespace FoxTerm
 		private string outputFormat = "textFormat";
 		private bool echo;
 		private int transferActive;
+		private Size viewSize;   // the size the terminal view last reported, in cells
 		private volatile bool rawSendCancelled;
 
 		protected bool m_isCRLF;
@@ -87,7 +88,7 @@ namespace FoxTerm
 			m_trigger = NewTrigger();
 			Size = new Size(640, 420);
 			terminal.Input += TerminalInput;
-			terminal.TerminalResized += (columns, rows) => TerminalSizeChanged(columns, rows);
+			terminal.TerminalResized += (columns, rows) => { viewSize = new Size(columns, rows); TerminalSizeChanged(columns, rows); };
 			terminal.ViewMenuRequested += point => contextMenuStrip1.Show(point);
 			terminal.FindRequested += ShowFind;
 			terminal.FindStateChanged += state => { if (findDialog != null) findDialog.ShowState(state); };
@@ -105,7 +106,11 @@ namespace FoxTerm
 			ToolStripMenuItem logSettings = new ToolStripMenuItem("Logging Settings...");
 			logSettings.Click += (_, __) => LoggingSettings();
 			ToolStripMenuItem openLog = new ToolStripMenuItem("Open Log");
-			openLog.Click += (_, __) => logger.OpenLog();
+			openLog.Click += (_, __) =>
+			{
+				try { logger.OpenLog(); }
+				catch (Exception error) { Trace(error); LogError("Could not open the log: " + error.Message, "Logging"); }
+			};
 			ToolStripMenuItem properties = new ToolStripMenuItem("Properties...");
 			properties.Click += (_, __) => ConnectionSetup();
 			ToolStripMenuItem copy = new ToolStripMenuItem("Copy");
@@ -278,6 +283,8 @@ namespace FoxTerm
 			if (InvokeRequired) { Post(ConnectedMenuOptionsThreadSafe); return; }
 			UpdateMenus();
 			UpdateWindowTitle();
+			// The view reports its size only when it changes, so a new connection gets it here.
+			if (!viewSize.IsEmpty) TerminalSizeChanged(viewSize.Width, viewSize.Height);
 		}
 
 		protected void NotConnectedMenuOptionsThreadSafe()
@@ -372,6 +379,7 @@ namespace FoxTerm
 			if (InvokeRequired) { Post(() => Write(text, context)); return; }
 			ShowText(outputFormat == "terminalFormat" ? text : DisplayNewlines(text));
 			logger.WriteToLog(text, getTimestamp());
+			logger.LogFlush();
 		}
 
 		/// <summary>A lone LF starts a new line at the left edge, as a text device means it.</summary>
@@ -408,6 +416,7 @@ namespace FoxTerm
 			string shown = visible.ToString();
 			ShowText(received ? shown : "\u001b[36m" + shown + "\u001b[0m");
 			logger.WriteToLog(shown, getTimestamp());
+			logger.LogFlush();
 		}
 
 		protected byte[] EncodeOutput(string text)
@@ -436,6 +445,7 @@ namespace FoxTerm
 			if (InvokeRequired) { Post(() => LogError(message, code)); return; }
 			ShowText("\r\n\u001b[31m" + message.Replace("\n", "\r\n") + " (" + code + ")\u001b[0m\r\n");
 			logger.WriteStatus(message + " (" + code + ")", getTimestamp());
+			logger.LogFlush();
 		}
 
 		/// <summary>Shows a message in the terminal's status line, and notes it in the log.</summary>
@@ -444,6 +454,7 @@ namespace FoxTerm
 			if (InvokeRequired) { Post(() => LogInfo(message)); return; }
 			if (!IsDisposed) terminal.Status(message);
 			logger.WriteStatus(message, getTimestamp());
+			logger.LogFlush();
 		}
 
 		/// <summary>Records an error through Diagnostics (its kind only, never its text).</summary>

@@ -54,11 +54,34 @@ public class SessionToolsTests
         Assert.True(session.Child.startLogging());
         session.Send("first\r\nsecond\r\n");
         session.Quiet(500);
+        // Read while logging runs: each received chunk is in the file once it has arrived.
+        string[] lines;
+        using (var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            lines = reader.ReadToEnd().Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
         session.Child.stopLogging();
-        string[] lines = File.ReadAllLines(log);
         File.Delete(log);
         Assert.Matches(new Regex(@"^\[\d+/\d+ \d\d:\d\d:\d\d\.\d\]first$"), lines[lines.Length - 2]);
         Assert.Matches(new Regex(@"^\[\d+/\d+ \d\d:\d\d:\d\d\.\d\]second$"), lines[lines.Length - 1]);
+    }
+
+    [Fact]
+    public void TelnetWindowTellsItsSizeAgainAfterAReconnect()
+    {
+        using var session = new TelnetSession();
+        session.Parent.Size = new System.Drawing.Size(1200, 900);
+        session.Child.Size = new System.Drawing.Size(1000, 700);
+        session.Quiet(500);
+        session.Send("\xff\xfd\x1f");   // DO NAWS
+        string before = session.Quiet(1000);
+        string naws = Regex.Matches(before, "\xff\xfa\x1f.{4}\xff\xf0", RegexOptions.Singleline).Cast<Match>().Last().Value;
+        Assert.NotEqual("\xff\xfa\x1f\0\x50\0\x18\xff\xf0", naws);   // 80x24
+        // A terminal-format session offers NAWS from the start, whenever the peer asks.
+        session.Data.SetFormat(ConnectionData.ATTR_NAME_OUTPUT_FORMAT, "terminalFormat");
+        session.Hangup();
+        session.Child.Reconnect();
+        session.Accept();
+        session.Send("\xff\xfd\x1f");
+        TelnetSession.Until(() => session.Quiet(50).Substring(before.Length).Contains(naws));
     }
 
     [Fact]
