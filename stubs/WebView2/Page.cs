@@ -79,6 +79,12 @@ namespace Microsoft.Web.WebView2.Core
                 case "searchSnapshot": Snapshot(message.GetProperty("id").GetInt32()); break;
                 case "applySearch": ApplySearch(message); break;
                 case "searchError": FindState(false, 0, 0, message.GetProperty("message").GetString()); break;
+                case "marks":
+                    if (message.GetProperty("action").GetString() != "clear") { MoveToMark(message.GetProperty("action").GetString() == "previous"); break; }
+                    marked = new int[0];
+                    SelectionChanged(true);
+                    FindState(false, 0, 0, "", false);
+                    break;
             }
         }
 
@@ -124,13 +130,15 @@ namespace Microsoft.Web.WebView2.Core
             SelectionChanged();
         }
 
-        private void SelectionChanged()
+        private void SelectionChanged(bool marksChanged = false)
         {
             // Moving the caret alone changes no selection.
-            var now = view.SelectionLength == 0 ? (-1, 0) : (view.SelectionStart, view.SelectionLength);
-            if (!loaded || selection == now) { return; }
+            // Mono's TextBox counts a line break in SelectionLength two too many, so the text measures it.
+            int length = view.SelectedText.Length;
+            var now = length == 0 ? (-1, 0) : (view.SelectionStart, length);
+            if (!loaded || selection == now && !marksChanged) { return; }
             selection = now;
-            core.Post(new { type = "copyAvailability", text = view.SelectionLength > 0, lines = view.SelectionLength > 0 || marked.Length > 0 });
+            core.Post(new { type = "copyAvailability", text = length > 0, lines = length > 0 || marked.Length > 0 });
         }
 
         private void Resized()
@@ -161,10 +169,10 @@ namespace Microsoft.Web.WebView2.Core
         private string CopyLines()
         {
             IEnumerable<int> rows = marked.Select(line => line - 1 - dropped);
-            if (view.SelectionLength > 0)
+            if (view.SelectedText.Length > 0)
             {
                 int first = Position(view.SelectionStart).row - dropped;
-                rows = Enumerable.Range(first, Position(view.SelectionStart + view.SelectionLength - 1).row - dropped - first + 1);
+                rows = Enumerable.Range(first, Position(view.SelectionStart + view.SelectedText.Length - 1).row - dropped - first + 1);
             }
             return string.Concat(rows.Where(row => row >= 0 && row < lines.Count).Select(row => lines[row] + "\r\n"));
         }
@@ -214,9 +222,24 @@ namespace Microsoft.Web.WebView2.Core
             FindState(message.GetProperty("found").GetBoolean(), line, message.GetProperty("count").GetInt32(), message.GetProperty("message").GetString());
         }
 
-        private void FindState(bool found, int line, int matches, string error)
+        // Selects the next or previous marked line after the selection (or the caret), wrapping around.
+        private void MoveToMark(bool previous)
         {
-            core.Post(new { type = "findState", found, line, matches, error, markedLines = marked, completed = true });
+            int[] rows = marked.Where(row => row - 1 - dropped >= 0 && row - 1 - dropped < lines.Count).OrderBy(row => row).ToArray();
+            if (rows.Length == 0) { FindState(false, 0, 0, "", false); return; }
+            int from = Position(view.SelectionStart).row + 1;
+            int target = previous ? rows.LastOrDefault(row => row < from) : rows.FirstOrDefault(row => row > from);
+            if (target == 0) { target = previous ? rows[rows.Length - 1] : rows[0]; }
+            int start = Offset(target - 1, 0);
+            view.Select(start, lines[target - 1 - dropped].Length);
+            view.ScrollToCaret();
+            SelectionChanged();
+            FindState(true, target, rows.Length, "", false);
+        }
+
+        private void FindState(bool found, int line, int matches, string error, bool completed = true)
+        {
+            core.Post(new { type = "findState", found, line, matches, error, markedLines = marked, completed });
         }
     }
 }
