@@ -218,7 +218,7 @@ namespace Microsoft.Web.WebView2.Core
             }
             int[] rows = message.GetProperty("marked").EnumerateArray().Select(row => row.GetInt32() + 1).ToArray();
             if (rows.Length > 0) { marked = rows; }
-            SelectionChanged();
+            SelectionChanged(rows.Length > 0);
             FindState(message.GetProperty("found").GetBoolean(), line, message.GetProperty("count").GetInt32(), message.GetProperty("message").GetString());
         }
 
