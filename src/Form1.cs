@@ -482,11 +482,11 @@ namespace FoxTerm
 			m_tabbedItem.Checked = tabbed;
 			m_tabs.Visible = tabbed;
 			m_arranging = true;
-			foreach (Form child in MdiChildren)
+			if (!tabbed)
 			{
-				if (!tabbed) child.WindowState = FormWindowState.Normal;
+				foreach (Form child in MdiChildren) child.WindowState = FormWindowState.Normal;
 			}
-			if (tabbed && ActiveMdiChild != null) ActiveMdiChild.WindowState = FormWindowState.Maximized;
+			else if (ActiveMdiChild != null) ActiveMdiChild.WindowState = FormWindowState.Maximized;
 			m_arranging = false;
 			SelectTab();
 		}

@@ -32,11 +32,7 @@ public sealed class SessionWindowTests : IDisposable
         Directory.Delete(folder, true);
     }
 
-    static void Until(Func<bool> condition)
-    {
-        for (int i = 0; i < 1000 && !condition(); i++) { Application.DoEvents(); Thread.Sleep(10); }
-        Assert.True(condition());
-    }
+    static void Until(Func<bool> condition) => TelnetSession.Until(condition);
 
     static void Menu(Form1 form, string item) =>
         form.MainMenuStrip.Items.OfType<ToolStripMenuItem>().SelectMany(menu => menu.DropDownItems.OfType<ToolStripMenuItem>()).Single(entry => entry.Text == item).PerformClick();

@@ -21,11 +21,7 @@ public sealed class TerminalViewTests : IDisposable
 
     public void Dispose() => form.Dispose();
 
-    static void Until(Func<bool> condition)
-    {
-        for (int i = 0; i < 500 && !condition(); i++) { Application.DoEvents(); Thread.Sleep(10); }
-        Assert.True(condition());
-    }
+    static void Until(Func<bool> condition) => TelnetSession.Until(condition, 5000);
 
     TextBox Screen => (TextBox)view.Browser.Controls[0];
 
