@@ -144,7 +144,7 @@ namespace FoxTerm
             lock (gate)
             {
                 long target = accepted;
-                while (completed < target || inFlight)
+                while (completed < target)
                 {
                     // The remaining time is recomputed after each wakeup, since PulseAll fires for
                     // every finished entry.

@@ -116,7 +116,7 @@ namespace FoxTerm {
 		}
 
 		protected override void ConnectionSetup() {
-			ConnectionDlg dlg = new ConnectionDlg(((Form1)MdiParent).Location.X, ((Form1)MdiParent).Location.Y);
+			using ConnectionDlg dlg = new ConnectionDlg(((Form1)MdiParent).Location.X, ((Form1)MdiParent).Location.Y);
 			dlg.Init(m_comData);
 			if (dlg.ShowDialog() == DialogResult.OK) {
 				((Form1)MdiParent).SessionInvalidated(alias() + " connection properties were changed");

@@ -80,6 +80,7 @@ namespace FoxTerm
 		{
 			try 
 			{
+				m_socket.EndConnect(ar);
 				m_areBytesReceived = false;
 				AsyncCallback callback = new AsyncCallback(this.OnReceivedData);
 				m_socket.BeginReceive( m_receiveBuffer, 0, m_receiveBuffer.Length, 0, callback, m_socket );
@@ -150,16 +151,15 @@ namespace FoxTerm
 					if(!isRawMode())
 					{
 						// Strips IAC sequences into m_ListOptions, so the returned text can be
-						// shorter than bytes; then the Length check below skips display and the
-						// keep-alive restart for that packet.
+						// shorter than bytes.
 						szData = ProcessOptions(m_receiveBuffer, bytes);
 					}
 
 
 					//for some reason recieved data contains garbage beyond nBytes, hence we cut it off
-					if (szData != "" && szData.Length >= bytes)
+					if (szData != "")
 					{ 
-						szData = szData.Substring(0, bytes);
+						szData = szData.Substring(0, Math.Min(bytes, szData.Length));
 						// Any displayed data restarts the keep-alive timer, so the command is only
 						// sent after the interval passes with no printable traffic.
 						StartKeepAlive();
@@ -180,6 +180,13 @@ namespace FoxTerm
 					// clear the old data first..
 					Array.Clear(m_receiveBuffer, 0, m_receiveBuffer.Length);
 					m_socket.BeginReceive( m_receiveBuffer, 0, m_receiveBuffer.Length, 0, callback, m_socket );
+				}
+				else
+				{
+					// Zero bytes: the server closed the connection.
+					ConnectionClose();
+					NotConnectedMenuOptionsThreadSafe();
+					LogInfo("Remote host closed the connection.");
 				}
 
 			}
@@ -421,9 +428,8 @@ namespace FoxTerm
 
 				if(m_socket != null)
 				{
-					// Shutdown throws on a socket that never connected; the catch swallows it, so
-					// Close and the null reset are skipped in that case and the socket stays set.
-					m_socket.Shutdown(System.Net.Sockets.SocketShutdown.Both);
+					// Shutdown throws on a socket that never connected; it is closed all the same.
+					try { m_socket.Shutdown(System.Net.Sockets.SocketShutdown.Both); } catch (SocketException) { }
 					m_socket.Close();
 					m_socket = null;
 				}
@@ -550,9 +556,8 @@ namespace FoxTerm
 						sendBytes = new byte[strText.Length];
 						for (int i = 0; i < strText.Length; i++)
 						{
-							// Convert.ToByte throws OverflowException for chars above 255; the
-							// general catch then logs it and nothing is sent.
-							byte b = Convert.ToByte(strText[i]);
+							// A char above 255 has no byte and is sent as '?'.
+							byte b = strText[i] < 256 ? Convert.ToByte(strText[i]) : (byte)'?';
 							sendBytes[i] = (byte)b;
 						}
 						ProcessRaw( strText, false );
@@ -599,7 +604,12 @@ namespace FoxTerm
 
 					//if the IAC were followed by a regular char, strOption length can't be less than 3
 					
-					m_strResp += IAC;
+					// IAC goes out only in front of a reply: DO, DONT, WILL and WONT get it here,
+					// SB below.
+					if (eOpt1 == DO || eOpt1 == DONT || eOpt1 == WILL || eOpt1 == WONT)
+					{
+						m_strResp += IAC;
+					}
 					
 					// Options 1 and 3 are accepted (WILL/DO); every other option is refused with
 					// WONT or DONT.
@@ -655,6 +665,7 @@ namespace FoxTerm
 							char eOpt3 = Convert.ToChar(strOption[3]);
 							if(eOpt3 == SEND)
 							{
+								m_strResp += IAC;
 								m_strResp += SB;
 								m_strResp += eOpt2;
 								m_strResp += IS;
@@ -710,6 +721,11 @@ namespace FoxTerm
 					{
 						string strOption = "";
 						int i1 = m_receiveBuffer[++i];
+						// Commands below SB (SE, NOP, GA and the like) are two bytes long.
+						if (i1 < SB)
+						{
+							continue;
+						}
 						int i2 = m_receiveBuffer[++i];
 
 						strOption += IAC;

@@ -179,7 +179,7 @@ namespace FoxTerm {
 
 		protected override void TerminalSizeChanged(int columns, int rows) {
 			try {
-				connection.SetTerminal("xterm-256color", columns, rows);
+				connection.SetTerminal(data.getElement(ConnectionData.ATTR_NAME_OUTPUT_FORMAT) == "terminalFormat" ? "xterm-256color" : "UNKNOWN", columns, rows);
 			} catch (System.InvalidOperationException) {
 			}
 		}

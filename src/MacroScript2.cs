@@ -541,8 +541,8 @@ namespace FoxTerm
                 // -1 or 0 and the script continues.
                 if (!connected()) { SetResult("-1", "disconnected"); if (required) throw new IOException("Disconnected while waiting."); return; }
                 if (clock.Milliseconds >= due) { SetResult("0", "timeout"); if (required) throw new TimeoutException(); return; }
-                // due is still ahead here, so the slice is 1 to 25 ms.
-                clock.Wait(signal, (int)Math.Min(25, due - clock.Milliseconds));
+                // due can pass before this second reading, so the slice is 0 to 25 ms.
+                clock.Wait(signal, (int)Math.Min(25, Math.Max(0, due - clock.Milliseconds)));
             }
         }
         private void SetResult(string result, string status)

@@ -94,7 +94,13 @@ internal sealed class OutboundQueue
 
     void Fail(Exception error)
     {
-        Stop(error);
+        lock (gate)
+        {
+            // A queue that the deadline or its owner already stopped has reported its failure.
+            if (stopped is not null)
+                return;
+            Stop(error);
+        }
         failure?.Invoke(error);
     }
 

@@ -162,7 +162,7 @@ internal sealed class XModemSender
         // Complement of the block number, for example 1 gives 0xFE.
         packet[2] = (byte)~number;
         Buffer.BlockCopy(source, 0, packet, 3, count);
-        if (count < 128) packet[3 + count] = 0x1A;
+        for (int index = 3 + count; index < 131; index++) packet[index] = 0x1A;
         if (crc)
         {
             int checksum = 0;

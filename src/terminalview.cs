@@ -150,7 +150,7 @@ namespace FoxTerm
                         case "ready":
                             // Output queued before the page was ready is sent from here.
                             ready = true;
-                            status.Text = "VT terminal • scrollback: 10,000 lines";
+                            status.Text = baseStatus;
                             Pump();
                             break;
                         case "input":

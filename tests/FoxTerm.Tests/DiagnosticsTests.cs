@@ -34,6 +34,32 @@ public class DiagnosticsTests
         Directory.Delete(folder, true);
     }
 
+    /// <summary>A store whose writes wait for the test's word.</summary>
+    sealed class HeldStore : IDiagnosticStore
+    {
+        internal readonly SemaphoreSlim Entered = new(0), Release = new(0);
+        public string DirectoryPath => Path.GetTempPath();
+        public void Append(byte[] record) { Entered.Release(); Release.Wait(); }
+        public IList<KeyValuePair<string, byte[]>> Snapshot() => new List<KeyValuePair<string, byte[]>>();
+    }
+
+    [Fact]
+    public void FlushWaitsOnlyForEventsRecordedBeforeIt()
+    {
+        HeldStore store = new();
+        using DiagnosticLog log = new(store, DiagnosticLevel.Enabled, 16, () => DateTime.UtcNow);
+        log.Record(DiagnosticEvent.SerialOpened, Guid.NewGuid(), 0, 0, null, null);
+        Assert.True(store.Entered.Wait(5000));
+        Task<bool> flush = Task.Run(() => log.Flush(2000));
+        Thread.Sleep(200);
+        // Recorded after Flush began; its write is held until the end.
+        log.Record(DiagnosticEvent.SerialClosed, Guid.NewGuid(), 0, 0, null, null);
+        store.Release.Release();
+        Assert.True(store.Entered.Wait(5000));
+        Assert.True(flush.Result);
+        store.Release.Release();
+    }
+
     [Fact]
     public void StorageFailuresAreCategorised()
     {

@@ -74,4 +74,23 @@ public class MacroValidationTests
         runtime.Run();
         Assert.Equal(new[] { "SendLine:root", "SendLine:echo $HOME", "SendHex:0D 0A" }, sent);
     }
+
+    /// <summary>A clock that moves 20 ms at each reading.</summary>
+    sealed class SteppingClock : IMacroClock
+    {
+        long now;
+        public long Milliseconds => now += 20;
+        public void Wait(WaitHandle signal, int milliseconds) => signal.WaitOne(milliseconds);
+    }
+
+    [Fact]
+    public void WaitWhoseDeadlinePassesBetweenReadingsTimesOut()
+    {
+        var program = MacroProgram2.Parse("WaitAny(30, 'never')\nSendLine('after')\n");
+        var sent = new List<string>();
+        var runtime = new MacroRuntime2(program, null, new SteppingClock(), new ManualResetEvent(false), () => { }, () => true,
+            (name, args) => sent.Add(name + ":" + string.Join("|", args)), (_, _, _) => null, (_, _) => { });
+        runtime.Run();
+        Assert.Equal(new[] { "SendLine:after" }, sent);
+    }
 }

@@ -71,17 +71,17 @@ public class SessionToolsTests
         session.Parent.Size = new System.Drawing.Size(1200, 900);
         session.Child.Size = new System.Drawing.Size(1000, 700);
         session.Quiet(500);
-        session.Send("\xff\xfd\x1f");   // DO NAWS
-        string before = session.Quiet(1000);
-        string naws = Regex.Matches(before, "\xff\xfa\x1f.{4}\xff\xf0", RegexOptions.Singleline).Cast<Match>().Last().Value;
-        Assert.NotEqual("\xff\xfa\x1f\0\x50\0\x18\xff\xf0", naws);   // 80x24
-        // A terminal-format session offers NAWS from the start, whenever the peer asks.
+        // A text-format session names no terminal and tells no size, also after a resize.
+        session.Send("\xff\xfd\x18\xff\xfd\x1f");   // DO TTYPE, DO NAWS
+        session.Expect("\xff\xfc\x18\xff\xfc\x1f");
         session.Data.SetFormat(ConnectionData.ATTR_NAME_OUTPUT_FORMAT, "terminalFormat");
         session.Hangup();
         session.Child.Reconnect();
         session.Accept();
         session.Send("\xff\xfd\x1f");
-        TelnetSession.Until(() => session.Quiet(50).Substring(before.Length).Contains(naws));
+        string after = session.Quiet(1000);
+        string naws = Regex.Matches(after, "\xff\xfa\x1f.{4}\xff\xf0", RegexOptions.Singleline).Cast<Match>().Last().Value;
+        Assert.NotEqual("\xff\xfa\x1f\0\x50\0\x18\xff\xf0", naws);   // 80x24
     }
 
     [Fact]

@@ -78,4 +78,15 @@ public class TelnetConnectionTests
         Assert.Equal(0, connection.CurrentId);
         Assert.False(errors.TryTake(out _, 500));
     }
+
+    [Fact]
+    public void SendThatFailsAfterItsDeadlineFailsTheQueueOnce()
+    {
+        int failures = 0;
+        var queue = new OutboundQueue(_ => Interlocked.Increment(ref failures), 1024, 4);
+        var send = queue.Enqueue(() => { Thread.Sleep(300); throw new IOException("late"); }, 1, 50);
+        Assert.Throws<TimeoutException>(() => queue.Wait(send));
+        Thread.Sleep(600);
+        Assert.Equal(1, failures);
+    }
 }

@@ -55,7 +55,8 @@ public class XModemTests
             Assert.True(receiver.Wait(20000));
             TelnetSession.Until(() => !child.m_haultRemoteHostPrinting);
             Assert.Equal(content, received.Take(300));
-            Assert.Equal(0x1A, received[300]);
+            // The short last block is padded to its end.
+            Assert.Equal(Enumerable.Repeat((byte)0x1A, 84), received.Skip(300));
         }
         finally
         {
