@@ -15,7 +15,7 @@ namespace FoxTerm
     {
         internal Trigger(Func<bool> trusted, Action<string> macro, Action<string> process)
         {
-            this.trusted = trusted; testMacro = macro; testProcess = process;
+            this.trusted = trusted; runMacro = macro; runProcess = process;
         }
 
         /// <summary>
@@ -62,8 +62,8 @@ namespace FoxTerm
                 {
                     if (macro.Length != 0)
                     {
-                        if (testMacro != null)
-                            testMacro(macro);
+                        if (runMacro != null)
+                            runMacro(macro);
                         else
                         {
                             if (engine == null)
@@ -76,8 +76,8 @@ namespace FoxTerm
                     }
                     if (script.Length != 0)
                     {
-                        if (testProcess != null)
-                            testProcess(script);
+                        if (runProcess != null)
+                            runProcess(script);
                         else if (external == null || external.HasExited)
                         {
                             // A new program starts only after the previous one has exited. The
@@ -129,17 +129,17 @@ namespace FoxTerm
             // its suffix. For example, "abab" gives 0, 0, 1, 2.
             prefix = new int[pattern.Length]; //create table the length of our search pattern
             int i = 1; //prefix for 1, pattern[0] is always = 0
-            int regexIndex = 0;
+            int prefixLength = 0;
 
             while (i < pattern.Length)
             {
-                while (regexIndex > 0 && pattern[i] != pattern[regexIndex])
-                    regexIndex = prefix[regexIndex - 1];
+                while (prefixLength > 0 && pattern[i] != pattern[prefixLength])
+                    prefixLength = prefix[prefixLength - 1];
 
-                if (pattern[i] == pattern[regexIndex])
-                    regexIndex++;
+                if (pattern[i] == pattern[prefixLength])
+                    prefixLength++;
 
-                prefix[i] = regexIndex;
+                prefix[i] = prefixLength;
 
                 i++;
             }
@@ -192,8 +192,8 @@ namespace FoxTerm
         Process external;
         bool stopped;
         readonly Func<bool> trusted;
-        readonly Action<string> testMacro;
-        readonly Action<string> testProcess;
+        readonly Action<string> runMacro;
+        readonly Action<string> runProcess;
         /// <summary>
         /// Before init, pattern is empty, so checkTrigger returns "" and runs nothing.
         /// </summary>

@@ -76,9 +76,9 @@ namespace FoxTerm
 		private readonly ToolStripMenuItem cancelSendItem = new ToolStripMenuItem("Cancel Raw File Send");
 		private readonly ToolStripMenuItem pauseMacroItem = new ToolStripMenuItem("Pause Macro");
 		private readonly ToolStripMenuItem stopMacroItem = new ToolStripMenuItem("Stop Macro");
-		protected ToolStripSeparator toolStripSeparator8 = new ToolStripSeparator();
+		protected ToolStripSeparator xmodemToolStripSeparator = new ToolStripSeparator();
 		protected ToolStripMenuItem xmodem128ByteCRC16ToolStripMenuItem = new ToolStripMenuItem("Send File by XMODEM (128-byte, CRC16)...");
-		protected ToolStripMenuItem toolStripMenuItem3 = new ToolStripMenuItem("Cancel XMODEM Transfer");
+		protected ToolStripMenuItem cancelXmodemTransferToolStripMenuItem = new ToolStripMenuItem("Cancel XMODEM Transfer");
 
 		protected MDIChild(Form parent)
 		{
@@ -130,13 +130,13 @@ namespace FoxTerm
 			pauseMacroItem.Click += (_, __) => { if (macro.IsPaused) macro.Resume(); else macro.Pause(); };
 			stopMacroItem.Click += (_, __) => macro.Stop(false);
 			xmodem128ByteCRC16ToolStripMenuItem.Click += (_, __) => SendXModemFromMenu();
-			toolStripMenuItem3.Click += (_, __) => xmodem.CancelTransfer();
+			cancelXmodemTransferToolStripMenuItem.Click += (_, __) => xmodem.CancelTransfer();
 			contextMenuStrip1.Items.AddRange(new ToolStripItem[] {
 				connectItem, disconnectItem, properties, new ToolStripSeparator(),
 				copy, copyLines, clear, find, new ToolStripSeparator(),
 				startLogItem, stopLogItem, logSettings, openLog, new ToolStripSeparator(),
 				trigger, runMacro, pauseMacroItem, stopMacroItem, new ToolStripSeparator(),
-				sendFileItem, cancelSendItem, toolStripSeparator8, xmodem128ByteCRC16ToolStripMenuItem, toolStripMenuItem3 });
+				sendFileItem, cancelSendItem, xmodemToolStripSeparator, xmodem128ByteCRC16ToolStripMenuItem, cancelXmodemTransferToolStripMenuItem });
 			// Menus are brought up to date when they open; the connection of a subclass does not
 			// exist yet while this constructor runs.
 			contextMenuStrip1.Opening += (_, __) => UpdateMenus();
@@ -304,7 +304,7 @@ namespace FoxTerm
 			startLogItem.Enabled = !logging;
 			stopLogItem.Enabled = logging;
 			sendFileItem.Enabled = xmodem128ByteCRC16ToolStripMenuItem.Enabled = open && !transfer;
-			cancelSendItem.Enabled = toolStripMenuItem3.Enabled = transfer;
+			cancelSendItem.Enabled = cancelXmodemTransferToolStripMenuItem.Enabled = transfer;
 			pauseMacroItem.Text = macro.IsPaused ? "Resume Macro" : "Pause Macro";
 			pauseMacroItem.Enabled = stopMacroItem.Enabled = macro.IsRunning;
 		}

@@ -56,8 +56,8 @@ namespace FoxTerm {
 			// The XMODEM-CRC16 entry is disabled and taken out of this window's context menu,
 			// along with the items next to it.
 			contextMenuStrip1.Items.Remove(xmodem128ByteCRC16ToolStripMenuItem);
-			contextMenuStrip1.Items.Remove(toolStripSeparator8);
-			contextMenuStrip1.Items.Remove(toolStripMenuItem3);
+			contextMenuStrip1.Items.Remove(xmodemToolStripSeparator);
+			contextMenuStrip1.Items.Remove(cancelXmodemTransferToolStripMenuItem);
 		}
 
 		/// <summary>

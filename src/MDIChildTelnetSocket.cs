@@ -67,8 +67,8 @@ namespace FoxTerm
 			
             //Disable transmit  option since we don't know if it is a serial or other device
             contextMenuStrip1.Items.Remove(xmodem128ByteCRC16ToolStripMenuItem);
-            contextMenuStrip1.Items.Remove(toolStripSeparator8);
-            contextMenuStrip1.Items.Remove(toolStripMenuItem3);
+            contextMenuStrip1.Items.Remove(xmodemToolStripSeparator);
+            contextMenuStrip1.Items.Remove(cancelXmodemTransferToolStripMenuItem);
 		}
         /////////////////////////////////////////////////////////////////////
 		public override string alias()
@@ -720,17 +720,17 @@ namespace FoxTerm
 					if((i+2) < nBytesReceived)
 					{
 						string strOption = "";
-						int i1 = m_receiveBuffer[++i];
+						int nCommand = m_receiveBuffer[++i];
 						// Commands below SB (SE, NOP, GA and the like) are two bytes long.
-						if (i1 < SB)
+						if (nCommand < SB)
 						{
 							continue;
 						}
-						int i2 = m_receiveBuffer[++i];
+						int nOption = m_receiveBuffer[++i];
 
 						strOption += IAC;
-						strOption += Convert.ToChar(i1);
-						strOption += Convert.ToChar(i2);
+						strOption += Convert.ToChar(nCommand);
+						strOption += Convert.ToChar(nOption);
 
 						m_ListOptions.Add(strOption);
 						ProcessRaw(strOption, true );

@@ -29,7 +29,7 @@ namespace FoxTerm
 		{
 			m_originalOpacity = opacity;
 			// Must be set before InitializeComponent and the SelectedIndex assignment below. That
-			// assignment fires dropParity_SelectedIndexChanged, which calls m_callback and sets
+			// assignment fires transparencyDropDown_SelectedIndexChanged, which calls m_callback and sets
 			// m_selectedOpacity.
 			m_callback = callback;
 
@@ -104,7 +104,7 @@ namespace FoxTerm
 			get { return (DiagnosticLevel)stackTraceLogging.SelectedIndex; }
 		}
 
-		private void dropParity_SelectedIndexChanged(object sender, EventArgs e)
+		private void transparencyDropDown_SelectedIndexChanged(object sender, EventArgs e)
 		{
 			// Calculate the transparency.
 			double selected = transparencyDropDown.SelectedIndex;
@@ -200,7 +200,7 @@ namespace FoxTerm
 			this.transparencyDropDown.Name = "transparencyDropDown";
 			this.transparencyDropDown.Size = new Size(160, 21);
 			this.transparencyDropDown.TabIndex = 0;
-			this.transparencyDropDown.SelectedIndexChanged += new EventHandler(this.dropParity_SelectedIndexChanged);
+			this.transparencyDropDown.SelectedIndexChanged += new EventHandler(this.transparencyDropDown_SelectedIndexChanged);
 			// 
 			// label2
 			// 

@@ -6,6 +6,6 @@ namespace FoxTerm
     public class ThreadSession
     {
         public ConnectionData m_cd;
-        public MDIChild m_mdiChildX;
+        public MDIChild m_mdiChild;
     }
 }

@@ -46,11 +46,11 @@ namespace FoxTerm
                 else { LogInfo("SSH connection closed."); }
             });
             // The XMODEM item is disabled and removed from the context menu, together with the
-            // separator and toolStripMenuItem3.
+            // separator and cancelXmodemTransferToolStripMenuItem.
             xmodem128ByteCRC16ToolStripMenuItem.Enabled = false;
             contextMenuStrip1.Items.Remove(xmodem128ByteCRC16ToolStripMenuItem);
-            contextMenuStrip1.Items.Remove(toolStripSeparator8);
-            contextMenuStrip1.Items.Remove(toolStripMenuItem3);
+            contextMenuStrip1.Items.Remove(xmodemToolStripSeparator);
+            contextMenuStrip1.Items.Remove(cancelXmodemTransferToolStripMenuItem);
             ToolStripMenuItem forget = new ToolStripMenuItem("Forget saved SSH host key...");
             forget.Click += (_, __) =>
             {
