@@ -2,6 +2,7 @@ using System;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
+using FoxTerm.Services;
 
 namespace FoxTerm {
 	internal class MDIChildTelnet : MDIChild {
@@ -161,7 +162,7 @@ namespace FoxTerm {
 		public override void ConnectionWrite(byte[] bytes) {
 			CheckInteractiveSend();
 			if (isRawModeOutput()) {
-				ProcessRaw(System.Text.Encoding.GetEncoding(28591).GetString(bytes), false);
+				ProcessRaw(System.Text.Encoding.Latin1.GetString(bytes), false);
 			}
 			// The flag is set whenever the call is not on this window's UI thread, or no handle
 			// exists yet.
@@ -170,7 +171,7 @@ namespace FoxTerm {
 
 		protected override void RawWrite(string text) {
 			// One byte per char. Chars above U+00FF become '?'.
-			ConnectionWrite(System.Text.Encoding.GetEncoding(28591).GetBytes(text));
+			ConnectionWrite(System.Text.Encoding.Latin1.GetBytes(text));
 		}
 
 		internal override Action<byte[]> CreateTransferWriter() {
@@ -200,7 +201,7 @@ namespace FoxTerm {
 			try {
 				ConnectionWrite(bytes);
 				if (isEcho()) {
-					Write(System.Text.Encoding.GetEncoding(28591).GetString(bytes), WriteContext.eSEND);
+					Write(System.Text.Encoding.Latin1.GetString(bytes), WriteContext.eSEND);
 				}
 			} catch (Exception exception) {
 				Trace(exception);
@@ -245,7 +246,7 @@ namespace FoxTerm {
 				// other text, even text that contains NOP bytes, goes through ConnectionWrite with
 				// newline conversion.
 				if (keepAliveCommand == "\u00ff\u00f1") {
-					connection.SendControl(new byte[] {0xff, 0xf1});
+					connection.SendControl(new byte[] {(byte)Tc.IAC, (byte)Tc.NOP});
 				} else {
 					ConnectionWrite(keepAliveCommand);
 				}

@@ -495,7 +495,7 @@ namespace FoxTerm
 				{
 					// A trailing lone 255 has no following byte and falls through to SendChar by
 					// itself.
-					if(m_keepAliveCmd[x] == 255 && ((x+1) < m_keepAliveCmd.Length)) //IAC (255) followed by data
+					if(m_keepAliveCmd[x] == IAC && ((x+1) < m_keepAliveCmd.Length)) //IAC (255) followed by data
 					{
 						string data = "";
 						data += m_keepAliveCmd[x];

@@ -10,7 +10,7 @@ namespace FoxTerm.Services;
 /// </summary>
 internal sealed class SystemSerialPort : ISerialPort
 {
-    readonly SerialPort port = new() { Encoding = Encoding.GetEncoding(28591) };
+    readonly SerialPort port = new() { Encoding = Encoding.Latin1 };
     Thread? watcher;
     volatile bool closing;
 
