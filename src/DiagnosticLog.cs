@@ -829,7 +829,7 @@ namespace FoxTerm
                     RollingDiagnosticStore.DefaultFileBytes,
                     RollingDiagnosticStore.DefaultFileCount);
                 DiagnosticLevel level = DiagnosticPreferences.Load(preferencesPath, legacyTrace);
-                int capacity = QueueCapacity; current = new DiagnosticLog(store, level, capacity, delegate { return DateTime.UtcNow; });
+                current = new DiagnosticLog(store, level, QueueCapacity, delegate { return DateTime.UtcNow; });
                 Record(DiagnosticEvent.ApplicationStarted, Guid.Empty, 0, 0, null, null);
             }
             catch (Exception) { current = null; }

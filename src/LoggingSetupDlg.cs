@@ -185,7 +185,7 @@ namespace FoxTerm
 
 				// Written with no space, e.g. "9:05PM". The parser above accepts zero spaces, so
 				// the value reads back.
-				String sDailyLogTime = m_textBoxHr.Text + ":" + m_textBoxMin.Text + (String) m_dropAMPM.Items[m_dropAMPM.SelectedIndex];
+				String sDailyLogTime = m_textBoxHr.Text + ":" + m_textBoxMin.Text + m_dropAMPM.Items[m_dropAMPM.SelectedIndex];
 				m_connData.SetLog(ConnectionData.ATTR_NAME_LOG_NEW_LOG_TIME, sDailyLogTime);
 				DialogResult = System.Windows.Forms.DialogResult.OK;
 			}

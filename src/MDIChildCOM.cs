@@ -116,7 +116,7 @@ namespace FoxTerm {
 		}
 
 		protected override void ConnectionSetup() {
-			using ConnectionDlg dlg = new ConnectionDlg(((Form1)MdiParent).Location.X, ((Form1)MdiParent).Location.Y);
+			using ConnectionDlg dlg = new ConnectionDlg(MdiParent.Location.X, MdiParent.Location.Y);
 			dlg.Init(m_comData);
 			if (dlg.ShowDialog() == DialogResult.OK) {
 				((Form1)MdiParent).SessionInvalidated(alias() + " connection properties were changed");
@@ -207,9 +207,8 @@ namespace FoxTerm {
 				throw new ArgumentNullException("buffer");
 			}
 			if (isRawModeOutput()) {
-				// Code page 28591 is ISO-8859-1, so each byte maps to exactly one char.
-				string text = System.Text.Encoding.GetEncoding(28591).GetString(buffer);
-				ProcessRaw(text, false);
+				// Latin1 (ISO-8859-1) maps each byte to exactly one char.
+				ProcessRaw(System.Text.Encoding.Latin1.GetString(buffer), false);
 			}
 			if (IsHandleCreated && !InvokeRequired) {
 				m_serial.WriteAsync(buffer);

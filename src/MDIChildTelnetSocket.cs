@@ -240,7 +240,7 @@ namespace FoxTerm
 		public override ConnectionData connectionData()
 		{
 			//return the form with the updated data 
-			return (ConnectionData)m_telnetData;
+			return m_telnetData;
 		}
 		/////////////////////////////////////////////////////////////////////
 		public override void setLogFile(string sFilename)
@@ -344,8 +344,7 @@ namespace FoxTerm
 
 				int x = 0;
 				m_nIntervalMS = 0;
-				string temp = m_telnetData.getElement(TelnetData.ATTR_NAME_KEEP_ALIVE);
-				if (Int32.TryParse(temp, out x ))
+				if (Int32.TryParse(m_telnetData.getElement(TelnetData.ATTR_NAME_KEEP_ALIVE), out x ))
 				{
 					if(x > 0)
 					{
@@ -558,7 +557,7 @@ namespace FoxTerm
 						{
 							// A char above 255 has no byte and is sent as '?'.
 							byte b = strText[i] < 256 ? Convert.ToByte(strText[i]) : (byte)'?';
-							sendBytes[i] = (byte)b;
+							sendBytes[i] = b;
 						}
 						ProcessRaw( strText, false );
 						AsyncCallback callback = new AsyncCallback( this.SendCallback );

@@ -50,9 +50,7 @@ namespace FoxTerm
 			// Example: opacity 0.9 gives 1 - 0.9 = 0.0999..., which truncates to index 0 only
 			// because the 0.001 is added. Opacity below about 0.1 gives index 10, which
 			// SelectedIndex rejects.
-			int selectedOpacity = (int)((1 - m_originalOpacity + 0.001) * 10);
-
-			transparencyDropDown.SelectedIndex = selectedOpacity;
+			transparencyDropDown.SelectedIndex = (int)((1 - m_originalOpacity + 0.001) * 10);
 			m_minBufferSize.Text = minBufferSize.ToString();
 
 			stackTraceLogging.Items.AddRange(new object[] { "Disabled", "Enabled" });

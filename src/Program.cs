@@ -18,7 +18,7 @@ namespace FoxTerm
 				MacroValidation.Report(args[0], args[1]);
 				return Environment.ExitCode;
 			}
-			Diagnostics.Initialize(new SaveData((Form1)null).getValue(SaveData.Key.PD_TRACE_LOGGING));
+			Diagnostics.Initialize(new SaveData(null).getValue(SaveData.Key.PD_TRACE_LOGGING));
 			try
 			{
 				Application.EnableVisualStyles();

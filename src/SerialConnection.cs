@@ -316,8 +316,7 @@ internal sealed class SerialConnection(Func<ISerialPort> createPort, ISerialWait
             Diagnostics.Record(DiagnosticEvent.SerialReceived, connection.DiagnosticId, text.Length);
             // Handlers run under ReceiveGate, so one connection's receives are delivered one at a
             // time and in order.
-            Action<long, string>? forwarded = SessionTextReceived;
-            forwarded?.Invoke(connection.Id, text);
+            SessionTextReceived?.Invoke(connection.Id, text);
             TextReceived?.Invoke(text);
         }
     }
