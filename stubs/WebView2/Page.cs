@@ -123,7 +123,7 @@ namespace Microsoft.Web.WebView2.Core
 
         private void Show()
         {
-            int start = view.SelectionStart, length = view.SelectionLength;
+            int start = view.SelectionStart, length = view.SelectedText.Length;
             view.Text = string.Join("\r\n", lines);
             if (length > 0 && start + length <= view.TextLength) { view.Select(start, length); }
             else { view.Select(view.TextLength, 0); view.ScrollToCaret(); }
@@ -194,7 +194,7 @@ namespace Microsoft.Web.WebView2.Core
                 type = "searchSnapshot", id,
                 rows = lines.Skip(first).Select(line => new { text = line.ToString(), wrapped = false }),
                 firstRow = first + dropped,
-                start = At(view.SelectionStart), end = At(view.SelectionStart + view.SelectionLength),
+                start = At(view.SelectionStart), end = At(view.SelectionStart + view.SelectedText.Length),
                 skipZero = view.SelectionLength == 0 && view.SelectionStart == zeroAt,
                 limited = first > 0
             });
