@@ -90,7 +90,7 @@ namespace FoxTerm {
 				keepAliveCommand = Regex.Replace(keepAliveCommand, "[\\\\]r", "\r");					//Convert \r to Carriage Return
 				connection.RawSocket = isRawMode();
 				// 80x24 is only the starting size; TerminalSizeChanged reports later sizes.
-				connection.SetTerminal(data.getElement(ConnectionData.ATTR_NAME_OUTPUT_FORMAT) == "terminalFormat" ? "xterm-256color" : "UNKNOWN", 80, 24);
+				connection.SetTerminal(TerminalName, 80, 24);
 				connection.Open(data.getElement(TelnetData.ELEM_NAME_IP_ADDRESS), int.Parse(data.getElement(TelnetData.ELEM_NAME_PORT)));
 			}
 			catch (Exception ex) {
@@ -178,9 +178,12 @@ namespace FoxTerm {
 			return connection.CaptureWriter();
 		}
 
+		/// <summary>The terminal type told to the host: none ("UNKNOWN") unless the output format is terminal.</summary>
+		private string TerminalName => data.getElement(ConnectionData.ATTR_NAME_OUTPUT_FORMAT) == "terminalFormat" ? "xterm-256color" : "UNKNOWN";
+
 		protected override void TerminalSizeChanged(int columns, int rows) {
 			try {
-				connection.SetTerminal(data.getElement(ConnectionData.ATTR_NAME_OUTPUT_FORMAT) == "terminalFormat" ? "xterm-256color" : "UNKNOWN", columns, rows);
+				connection.SetTerminal(TerminalName, columns, rows);
 			} catch (System.InvalidOperationException) {
 			}
 		}
